@@ -1,0 +1,6 @@
+public class ObjOrganizer : AvatarModelOrganizer
+{
+    public ObjOrganizer() : base("obj", "OBJ", ObjImporter.Load)
+    {
+    }
+}

@@ -1,0 +1,6 @@
+public class VRMOrganizer : AvatarModelOrganizer
+{
+    public VRMOrganizer() : base("vrm", "VRM", VrmImporter.Load)
+    {
+    }
+}

@@ -1,0 +1,251 @@
+// Stand-in for MLAPI (Unity's networking library), client side, with its UNET and relay transports: TCP to
+// the given address with frames of this stand-in's own ([int length][byte kind][payload]). Only what this program calls.
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
+using MLAPI.Connection;
+using MLAPI.Messaging;
+using MLAPI.NetworkVariable;
+using MLAPI.Transports;
+using MLAPI.Transports.UNET;
+using UnityEngine;
+
+namespace MLAPI.Connection
+{
+    // One connection and its frames; the server stand-in uses it too.
+    public class NetworkClient
+    {
+        public const byte Connect = 0, Named = 1, Unnamed = 2, Spawn = 3, Raw = 4, Lost = 255;
+        public readonly TcpClient tcp;
+
+        public NetworkClient(TcpClient tcp) => this.tcp = tcp;
+
+        public void Send(byte kind, byte[] payload)
+        {
+            lock (tcp)
+            {
+                BinaryWriter writer = new BinaryWriter(tcp.GetStream());
+                writer.Write(payload.Length);
+                writer.Write(kind);
+                writer.Write(payload);
+            }
+        }
+
+        // Hands on each frame until the connection ends, then Lost.
+        public void Receive(Action<byte, byte[]> onFrame)
+        {
+            try
+            {
+                BinaryReader reader = new BinaryReader(tcp.GetStream());
+                while (true)
+                {
+                    int length = reader.ReadInt32();
+                    onFrame(reader.ReadByte(), reader.ReadBytes(length));
+                }
+            }
+            catch (Exception e) when (e is IOException || e is InvalidOperationException || e is ObjectDisposedException)
+            {
+                onFrame(Lost, new byte[0]);
+            }
+        }
+    }
+}
+
+namespace MLAPI.NetworkVariable
+{
+    public class NetworkVariableString
+    {
+        public string Value { get; set; } = "";
+    }
+}
+
+namespace MLAPI
+{
+    public class NetworkConfig
+    {
+        public byte[] ConnectionData = new byte[0];
+        public GameObject PlayerPrefab;
+    }
+
+    public class NetworkBehaviour : MonoBehaviour
+    {
+        public virtual void NetworkStart() { }
+    }
+
+    public class NetworkManager : MonoBehaviour
+    {
+        public static NetworkManager Singleton { get; private set; }
+        public NetworkConfig NetworkConfig = new NetworkConfig();
+        public event Action<ulong> OnClientConnectedCallback, OnClientDisconnectCallback;
+        public ulong ServerClientId => 0;
+        public ulong LocalClientId { get; private set; }
+        private readonly ConcurrentQueue<(byte kind, byte[] payload)> received = new ConcurrentQueue<(byte, byte[])>();
+
+        private void Awake() => Singleton = this;
+
+        public void StartClient()
+        {
+            UNetTransport transport = GetComponent<UNetTransport>();
+            NetworkClient client = transport.client = new NetworkClient(new TcpClient());
+            string address = RelayTransport.Enabled ? RelayTransport.RelayAddress : transport.ConnectAddress;
+            int port = RelayTransport.Enabled ? RelayTransport.RelayPort : transport.ConnectPort;
+            byte[] connectionData = NetworkConfig.ConnectionData;
+            new Thread(() =>
+            {
+                try
+                {
+                    client.tcp.Connect(address, port);
+                    client.Send(NetworkClient.Connect, connectionData);
+                }
+                catch (SocketException e)
+                {
+                    Debug.Log("StartClient: " + e.Message);
+                }
+                client.Receive((kind, payload) => received.Enqueue((kind, payload)));
+            }) { IsBackground = true }.Start();
+        }
+
+        // The reader thread queues; the frames are handed on here, on the main thread.
+        private void Update()
+        {
+            while (received.TryDequeue(out var frame))
+            {
+                BinaryReader reader = new BinaryReader(new MemoryStream(frame.payload));
+                switch (frame.kind)
+                {
+                    case NetworkClient.Connect:
+                        LocalClientId = reader.ReadUInt64();
+                        OnClientConnectedCallback?.Invoke(LocalClientId);
+                        break;
+                    case NetworkClient.Named:
+                    case NetworkClient.Unnamed:
+                        CustomMessagingManager.Receive(frame.kind, reader);
+                        break;
+                    case NetworkClient.Spawn:
+                        Spawn(reader);
+                        break;
+                    case NetworkClient.Lost:
+                        OnClientDisconnectCallback?.Invoke(LocalClientId);
+                        break;
+                }
+            }
+        }
+
+        // The player prefab instantiated, its network variables set (name, value), then NetworkStart.
+        private void Spawn(BinaryReader reader)
+        {
+            List<NetworkBehaviour> behaviours = Instantiate(NetworkConfig.PlayerPrefab).components.OfType<NetworkBehaviour>().ToList();
+            for (int count = reader.ReadInt32(); count > 0; count--)
+            {
+                string name = reader.ReadString();
+                string value = reader.ReadString();
+                foreach (NetworkBehaviour behaviour in behaviours)
+                {
+                    if (behaviour.GetType().GetField(name)?.GetValue(behaviour) is NetworkVariableString variable)
+                    {
+                        variable.Value = value;
+                    }
+                }
+            }
+            behaviours.ForEach(b => b.NetworkStart());
+        }
+    }
+}
+
+namespace MLAPI.Messaging
+{
+    public static class CustomMessagingManager
+    {
+        public static event Action<ulong, Stream> OnUnnamedMessage;
+        private static readonly Dictionary<string, Action<ulong, Stream>> handlers = new Dictionary<string, Action<ulong, Stream>>();
+
+        public static void RegisterNamedMessageHandler(string name, Action<ulong, Stream> callback) => handlers[name] = callback;
+
+        public static void SendNamedMessage(string name, ulong clientId, Stream stream, NetworkChannel channel)
+        {
+            MemoryStream payload = new MemoryStream();
+            BinaryWriter writer = new BinaryWriter(payload);
+            writer.Write(name);
+            writer.Write(((MemoryStream)stream).ToArray());
+            NetworkManager.Singleton.GetComponent<UNetTransport>().client.Send(NetworkClient.Named, payload.ToArray());
+        }
+
+        internal static void Receive(byte kind, BinaryReader reader)
+        {
+            if (kind == NetworkClient.Unnamed)
+            {
+                OnUnnamedMessage?.Invoke(NetworkManager.Singleton.ServerClientId, reader.BaseStream);
+            }
+            else if (handlers.TryGetValue(reader.ReadString(), out Action<ulong, Stream> handler))
+            {
+                handler(NetworkManager.Singleton.ServerClientId, reader.BaseStream);
+            }
+        }
+
+        internal static void Reset()
+        {
+            OnUnnamedMessage = null;
+            handlers.Clear();
+            RelayTransport.Enabled = false;
+        }
+    }
+}
+
+namespace MLAPI.Serialization
+{
+    public class NetworkBuffer : MemoryStream { }
+
+    public class NetworkWriter : BinaryWriter
+    {
+        public NetworkWriter(Stream stream) : base(stream) { }
+
+        public void WriteByteArray(byte[] value)
+        {
+            Write7BitEncodedInt(value.Length);
+            Write(value);
+        }
+    }
+}
+
+namespace MLAPI.Serialization.Pooled
+{
+    public class PooledNetworkReader : BinaryReader
+    {
+        public PooledNetworkReader(Stream stream) : base(stream) { }
+        public byte[] ReadByteArray() => ReadBytes(Read7BitEncodedInt());
+    }
+
+    public static class NetworkReaderPool
+    {
+        public static PooledNetworkReader GetReader(Stream stream) => new PooledNetworkReader(stream);
+    }
+}
+
+namespace MLAPI.Transports
+{
+    public enum NetworkChannel : byte { Internal }
+}
+
+namespace MLAPI.Transports.UNET
+{
+    public class UNetTransport : MonoBehaviour
+    {
+        public string ConnectAddress = "127.0.0.1";
+        public int ConnectPort = 7777;
+        internal NetworkClient client;
+
+        public void Send(ulong clientId, ArraySegment<byte> data, NetworkChannel channel) => client.Send(NetworkClient.Raw, data.ToArray());
+    }
+
+    // The relay: the server's relay address and port are settings.
+    public static class RelayTransport
+    {
+        public static bool Enabled;
+        public static string RelayAddress = "127.0.0.1";
+        public static int RelayPort = 8888;
+    }
+}
