@@ -6,26 +6,25 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using UnityEngine;
 
 Dictionary<string, string> settings = args.Select(arg => arg.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1]);
 Scene scene = new Scene(settings.GetValueOrDefault("chat", "127.0.0.1:6667"), settings.GetValueOrDefault("relay", "127.0.0.1:7777"),
     settings.GetValueOrDefault("data", "data"));
-ConcurrentQueue<string> commands = new ConcurrentQueue<string>();
-new Thread(() =>
+BlockingCollection<string> commands = new BlockingCollection<string>();
+Task.Run(() =>
 {
-    string line;
-    while ((line = Console.ReadLine()) != null)
+    for (string line; (line = Console.ReadLine()) != null;)
     {
-        commands.Enqueue(line);
+        commands.Add(line);
     }
-    commands.Enqueue("quit");
-}) { IsBackground = true }.Start();
+    commands.Add("quit");
+});
 Stopwatch clock = Stopwatch.StartNew();
-double last = 0;
-while (true)
+for (double last = 0, now; ; last = now)
 {
-    while (commands.TryDequeue(out string command))
+    for (string command; commands.TryTake(out command);)
     {
         if (command == "quit")
         {
@@ -34,7 +33,6 @@ while (true)
         scene.Command(command);
     }
     Thread.Sleep(15);
-    double now = clock.Elapsed.TotalSeconds;
+    now = clock.Elapsed.TotalSeconds;
     Engine.Frame((float)(now - last));
-    last = now;
 }

@@ -1,5 +1,5 @@
-// The start's scene: the GameObjects, components and serialized fields that Unity's scene file would hold,
-// built in code, and the clicks a user makes, taken as typed commands.
+// The start's scene: the objects, components and serialized fields that Unity's scene would hold, built in code,
+// and the clicks a user makes, taken as typed commands.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -11,12 +11,10 @@ using UnityEngine.UI;
 
 public class Scene
 {
-    public readonly StreamOverlayCompanionController controller;
-    public readonly GameObject loginPanel, codePanel;
-    public readonly Button twitchChatButton, directButton, connectButton, cancelButton;
-    public readonly Text channelIpLabel, channelIpPlaceholder, codeText, codeTimer;
-    public readonly InputField channelIpInput;
-    public readonly Transform toastParent;
+    public StreamOverlayCompanionController controller;
+    public Button twitchChatButton, directButton, connectButton, cancelButton;
+    public InputField channelIpInput;
+    public Transform toastParent;
 
     // chatServer and relay: "address:port"; dataFolder: Unity's persistentDataPath.
     public Scene(string chatServer, string relay, string dataFolder)
@@ -27,46 +25,39 @@ public class Scene
         RelayTransport.RelayAddress = relay.Split(':')[0];
         RelayTransport.RelayPort = int.Parse(relay.Split(':')[1]);
 
-        // Prefabs: kept under an inactive root, as assets are.
-        Transform prefabs = Child("Prefabs", null).transform;
-        prefabs.gameObject.SetActive(false);
+        // The prefabs, under an inactive root as assets are; the scene's roots stay inactive until their fields are set.
+        Transform prefabs = Inactive("Prefabs").transform;
         GameObject toastPrefab = Child("Toast", prefabs);
         toastPrefab.AddComponent<Toast>();
         Child("Icon", toastPrefab.transform).AddComponent<Image>().gameObject.AddComponent<LayoutElement>().preferredHeight = 48;
         Child("Text", Child("Body", toastPrefab.transform).transform).AddComponent<Text>().gameObject.AddComponent<LayoutElement>();
-        GameObject nameContainerPrefab = Child("NameContainer", prefabs);
-        GameObject avatarDummyPrefab = Child("AvatarDummy", prefabs);
-        List<GameObject> avatarPrefabs = new List<GameObject> { Child("AvatarCat", prefabs), Child("AvatarDog", prefabs) };
+        GameObject nameContainerPrefab = Child("NameContainer", prefabs), avatarDummyPrefab = Child("AvatarDummy", prefabs);
+        List<GameObject> avatarPrefabs = [Child("AvatarCat", prefabs), Child("AvatarDog", prefabs)];
         GameObject player = Child("Player", prefabs);
         player.AddComponent<NetworkPlayer>();
         player.AddComponent<NetworkPlayerController>();
 
-        // The scene's objects, inactive until their fields are set.
-        GameObject canvas = Child("Canvas", null);
-        canvas.SetActive(false);
-        loginPanel = Child("LoginPanel", canvas.transform);
+        GameObject canvas = Inactive("Canvas");
+        GameObject loginPanel = Child("LoginPanel", canvas.transform);
         twitchChatButton = NewButton("TwitchChatTab", loginPanel);
         directButton = NewButton("DirectTab", loginPanel);
         directButton.GetComponent<Image>().color = Color.gray;
-        channelIpLabel = NewText("Label", loginPanel, "Channel");
+        Text channelIpLabel = NewText("Label", loginPanel, "Channel");
         channelIpInput = Child("Input", loginPanel.transform).AddComponent<InputField>();
-        channelIpPlaceholder = NewText("Placeholder", channelIpInput.gameObject, "Enter Channel Name");
+        Text channelIpPlaceholder = NewText("Placeholder", channelIpInput.gameObject, "Enter Channel Name");
         connectButton = NewButton("Connect", loginPanel);
-        codePanel = Child("CodePanel", canvas.transform);
+        GameObject codePanel = Child("CodePanel", canvas.transform);
         codePanel.SetActive(false);
-        codeText = NewText("Code", codePanel, "");
-        codeTimer = NewText("Timer", codePanel, "");
+        Text codeText = NewText("Code", codePanel, ""), codeTimer = NewText("Timer", codePanel, "");
         cancelButton = NewButton("Cancel", codePanel);
         Transform nameCanvas = Child("Names", canvas.transform).transform;
         toastParent = Child("Toasts", canvas.transform).transform;
 
-        GameObject networkManager = Child("NetworkManager", null);
-        networkManager.SetActive(false);
+        GameObject networkManager = Inactive("NetworkManager");
         networkManager.AddComponent<NetworkManager>().NetworkConfig.PlayerPrefab = player;
         networkManager.AddComponent<UNetTransport>();
 
-        GameObject companion = Child("Companion", null);
-        companion.SetActive(false);
+        GameObject companion = Inactive("Companion");
         controller = companion.AddComponent<StreamOverlayCompanionController>();
         TwitchChat chat = companion.AddComponent<TwitchChat>();
         ObjOrganizer objOrganizer = companion.AddComponent<ObjOrganizer>();
@@ -75,8 +66,8 @@ public class Scene
         Serialize(chat, new { server = chatServer.Split(':')[0], port = int.Parse(chatServer.Split(':')[1]) });
         Serialize(controller, new
         {
-            chat, nameCanvas, nameContainerPrefab, objOrganizer, vrmOrganizer, loginPanel, twitchChatButton, directButton,
-            channelIpLabel, channelIpPlaceholder, channelIpInput, connectButton, codePanel, codeText, codeTimer, avatarDummyPrefab, avatarPrefabs
+            chat, nameCanvas, nameContainerPrefab, objOrganizer, vrmOrganizer, loginPanel, twitchChatButton, directButton, channelIpLabel,
+            channelIpPlaceholder, channelIpInput, connectButton, codePanel, codeText, codeTimer, avatarDummyPrefab, avatarPrefabs
         });
         twitchChatButton.onClick = controller.OnClickTwitchChatTab;
         directButton.onClick = controller.OnClickDirectTab;
@@ -87,7 +78,6 @@ public class Scene
         companion.SetActive(true);
     }
 
-    // A typed command: the click or the typing a user does.
     public void Command(string line)
     {
         string[] words = line.Split(' ', 2);
@@ -99,23 +89,20 @@ public class Scene
             case "connect": connectButton.Click(); break;
             case "cancel": cancelButton.Click(); break;
             case "toast": controller.TestToast(); break;
-            case "dismiss":
-                if (toastParent.childCount > 0)
-                {
-                    toastParent.GetChild(0).GetComponent<IPointerDownHandler>().OnPointerDown(new PointerEventData());
-                }
-                break;
+            case "dismiss": if (toastParent.childCount > 0) toastParent.GetChild(0).GetComponent<IPointerDownHandler>().OnPointerDown(new PointerEventData()); break;
             case "show": Console.Write(Engine.Render()); break;
             default: Console.WriteLine("commands: twitch, direct, type <text>, connect, cancel, toast, dismiss, show, quit"); break;
         }
     }
 
-    private static GameObject Child(string name, Transform parent)
+    private static GameObject Inactive(string name)
     {
-        GameObject child = new GameObject(name);
-        child.transform.SetParent(parent);
-        return child;
+        GameObject root = new GameObject(name);
+        root.SetActive(false);
+        return root;
     }
+
+    private static GameObject Child(string name, Transform parent) => new GameObject(name, parent);
 
     private static Button NewButton(string name, GameObject parent)
     {

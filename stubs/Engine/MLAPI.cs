@@ -1,12 +1,12 @@
-// Stand-in for MLAPI (Unity's networking library), client side, with its UNET and relay transports: TCP to
-// the given address with frames of this stand-in's own ([int length][byte kind][payload]). Only what this program calls.
+// Stand-in for MLAPI (Unity's networking library), client side, with its UNET and relay transports: TCP to the
+// given address with frames of this stand-in's own ([int length][byte kind][payload]). Only what this program calls.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
-using System.Threading;
+using System.Threading.Tasks;
 using MLAPI.Connection;
 using MLAPI.Messaging;
 using MLAPI.NetworkVariable;
@@ -17,21 +17,16 @@ using UnityEngine;
 namespace MLAPI.Connection
 {
     // One connection and its frames; the server stand-in uses it too.
-    public class NetworkClient
+    public class NetworkClient(TcpClient tcp)
     {
         public const byte Connect = 0, Named = 1, Unnamed = 2, Spawn = 3, Raw = 4, Lost = 255;
-        public readonly TcpClient tcp;
-
-        public NetworkClient(TcpClient tcp) => this.tcp = tcp;
+        public readonly TcpClient tcp = tcp;
 
         public void Send(byte kind, byte[] payload)
         {
             lock (tcp)
             {
-                BinaryWriter writer = new BinaryWriter(tcp.GetStream());
-                writer.Write(payload.Length);
-                writer.Write(kind);
-                writer.Write(payload);
+                tcp.GetStream().Write([.. BitConverter.GetBytes(payload.Length), kind, .. payload]);
             }
         }
 
@@ -47,10 +42,11 @@ namespace MLAPI.Connection
                     onFrame(reader.ReadByte(), reader.ReadBytes(length));
                 }
             }
-            catch (Exception e) when (e is IOException || e is InvalidOperationException || e is ObjectDisposedException)
+            catch (Exception e)
             {
-                onFrame(Lost, new byte[0]);
+                Debug.Log("Connection ended: " + e.Message);
             }
+            onFrame(Lost, []);
         }
     }
 }
@@ -59,7 +55,7 @@ namespace MLAPI.NetworkVariable
 {
     public class NetworkVariableString
     {
-        public string Value { get; set; } = "";
+        public string Value = "";
     }
 }
 
@@ -67,7 +63,7 @@ namespace MLAPI
 {
     public class NetworkConfig
     {
-        public byte[] ConnectionData = new byte[0];
+        public byte[] ConnectionData;
         public GameObject PlayerPrefab;
     }
 
@@ -78,12 +74,12 @@ namespace MLAPI
 
     public class NetworkManager : MonoBehaviour
     {
-        public static NetworkManager Singleton { get; private set; }
+        public static NetworkManager Singleton;
         public NetworkConfig NetworkConfig = new NetworkConfig();
         public event Action<ulong> OnClientConnectedCallback, OnClientDisconnectCallback;
         public ulong ServerClientId => 0;
-        public ulong LocalClientId { get; private set; }
-        private readonly ConcurrentQueue<(byte kind, byte[] payload)> received = new ConcurrentQueue<(byte, byte[])>();
+        public ulong LocalClientId;
+        private readonly ConcurrentQueue<(byte, byte[])> received = new ConcurrentQueue<(byte, byte[])>();
 
         private void Awake() => Singleton = this;
 
@@ -91,28 +87,23 @@ namespace MLAPI
         {
             UNetTransport transport = GetComponent<UNetTransport>();
             NetworkClient client = transport.client = new NetworkClient(new TcpClient());
-            string address = RelayTransport.Enabled ? RelayTransport.RelayAddress : transport.ConnectAddress;
-            int port = RelayTransport.Enabled ? RelayTransport.RelayPort : transport.ConnectPort;
             byte[] connectionData = NetworkConfig.ConnectionData;
-            new Thread(() =>
+            Task connecting = RelayTransport.Enabled ? client.tcp.ConnectAsync(RelayTransport.RelayAddress, RelayTransport.RelayPort)
+                : client.tcp.ConnectAsync(transport.ConnectAddress, transport.ConnectPort);
+            connecting.ContinueWith(_ =>
             {
-                try
+                if (connecting.IsCompletedSuccessfully)
                 {
-                    client.tcp.Connect(address, port);
                     client.Send(NetworkClient.Connect, connectionData);
                 }
-                catch (SocketException e)
-                {
-                    Debug.Log("StartClient: " + e.Message);
-                }
                 client.Receive((kind, payload) => received.Enqueue((kind, payload)));
-            }) { IsBackground = true }.Start();
+            });
         }
 
-        // The reader thread queues; the frames are handed on here, on the main thread.
+        // The reader queues; the frames are handed on here, on the main thread.
         private void Update()
         {
-            while (received.TryDequeue(out var frame))
+            while (received.TryDequeue(out (byte kind, byte[] payload) frame))
             {
                 BinaryReader reader = new BinaryReader(new MemoryStream(frame.payload));
                 switch (frame.kind)
@@ -121,35 +112,27 @@ namespace MLAPI
                         LocalClientId = reader.ReadUInt64();
                         OnClientConnectedCallback?.Invoke(LocalClientId);
                         break;
-                    case NetworkClient.Named:
-                    case NetworkClient.Unnamed:
-                        CustomMessagingManager.Receive(frame.kind, reader);
-                        break;
                     case NetworkClient.Spawn:
                         Spawn(reader);
                         break;
                     case NetworkClient.Lost:
                         OnClientDisconnectCallback?.Invoke(LocalClientId);
                         break;
+                    default:
+                        CustomMessagingManager.Receive(frame.kind, reader);
+                        break;
                 }
             }
         }
 
-        // The player prefab instantiated, its network variables set (name, value), then NetworkStart.
+        // The player prefab instantiated, its network variables set (count, then name and value each), then NetworkStart.
         private void Spawn(BinaryReader reader)
         {
             List<NetworkBehaviour> behaviours = Instantiate(NetworkConfig.PlayerPrefab).components.OfType<NetworkBehaviour>().ToList();
             for (int count = reader.ReadInt32(); count > 0; count--)
             {
-                string name = reader.ReadString();
-                string value = reader.ReadString();
-                foreach (NetworkBehaviour behaviour in behaviours)
-                {
-                    if (behaviour.GetType().GetField(name)?.GetValue(behaviour) is NetworkVariableString variable)
-                    {
-                        variable.Value = value;
-                    }
-                }
+                string name = reader.ReadString(), value = reader.ReadString();
+                behaviours.ForEach(b => (b.GetType().GetField(name)?.GetValue(b) as NetworkVariableString)?.Value = value);
             }
             behaviours.ForEach(b => b.NetworkStart());
         }
@@ -165,12 +148,12 @@ namespace MLAPI.Messaging
 
         public static void RegisterNamedMessageHandler(string name, Action<ulong, Stream> callback) => handlers[name] = callback;
 
-        public static void SendNamedMessage(string name, ulong clientId, Stream stream, NetworkChannel channel)
+        // Payload: the name, then the stream's bytes.
+        public static void SendNamedMessage(string name, ulong clientId, MemoryStream stream, NetworkChannel channel)
         {
             MemoryStream payload = new MemoryStream();
-            BinaryWriter writer = new BinaryWriter(payload);
-            writer.Write(name);
-            writer.Write(((MemoryStream)stream).ToArray());
+            new BinaryWriter(payload).Write(name);
+            payload.Write(stream.ToArray());
             NetworkManager.Singleton.GetComponent<UNetTransport>().client.Send(NetworkClient.Named, payload.ToArray());
         }
 
@@ -178,11 +161,11 @@ namespace MLAPI.Messaging
         {
             if (kind == NetworkClient.Unnamed)
             {
-                OnUnnamedMessage?.Invoke(NetworkManager.Singleton.ServerClientId, reader.BaseStream);
+                OnUnnamedMessage?.Invoke(0, reader.BaseStream);
             }
             else if (handlers.TryGetValue(reader.ReadString(), out Action<ulong, Stream> handler))
             {
-                handler(NetworkManager.Singleton.ServerClientId, reader.BaseStream);
+                handler(0, reader.BaseStream);
             }
         }
 
@@ -199,10 +182,8 @@ namespace MLAPI.Serialization
 {
     public class NetworkBuffer : MemoryStream { }
 
-    public class NetworkWriter : BinaryWriter
+    public class NetworkWriter(Stream stream) : BinaryWriter(stream)
     {
-        public NetworkWriter(Stream stream) : base(stream) { }
-
         public void WriteByteArray(byte[] value)
         {
             Write7BitEncodedInt(value.Length);
@@ -213,9 +194,8 @@ namespace MLAPI.Serialization
 
 namespace MLAPI.Serialization.Pooled
 {
-    public class PooledNetworkReader : BinaryReader
+    public class PooledNetworkReader(Stream stream) : BinaryReader(stream)
     {
-        public PooledNetworkReader(Stream stream) : base(stream) { }
         public byte[] ReadByteArray() => ReadBytes(Read7BitEncodedInt());
     }
 
@@ -227,7 +207,7 @@ namespace MLAPI.Serialization.Pooled
 
 namespace MLAPI.Transports
 {
-    public enum NetworkChannel : byte { Internal }
+    public enum NetworkChannel { Internal }
 }
 
 namespace MLAPI.Transports.UNET
@@ -241,11 +221,11 @@ namespace MLAPI.Transports.UNET
         public void Send(ulong clientId, ArraySegment<byte> data, NetworkChannel channel) => client.Send(NetworkClient.Raw, data.ToArray());
     }
 
-    // The relay: the server's relay address and port are settings.
+    // The relay: its address and port are settings.
     public static class RelayTransport
     {
         public static bool Enabled;
         public static string RelayAddress = "127.0.0.1";
-        public static int RelayPort = 8888;
+        public static int RelayPort = 7777;
     }
 }

@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine): the scene's objects, the scripts' lifecycle, coroutines,
-// frames run by a call (Engine.Frame) and a plain text renderer (Engine.Render). Only what this program calls.
+// Stand-in for the Unity engine (UnityEngine): objects, the scripts' lifecycle, coroutines, frames run by a
+// call (Engine.Frame) and a plain text renderer (Engine.Render). Only what this program calls.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -9,360 +9,322 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 
-namespace UnityEngine
+namespace UnityEngine;
+
+public class Object
 {
-    public class Object
+    public string name;
+
+    public static GameObject Instantiate(GameObject original, Transform parent = null)
     {
-        internal bool destroyed;
-        public string name { get; set; }
+        GameObject copy = Clone(original, parent, false);
+        copy.SetActive(original.activeSelf);
+        return copy;
+    }
 
-        public static GameObject Instantiate(GameObject original, Transform parent = null)
+    // As Unity's serializer: the fields of plain values and object references (a prefab holds no other state).
+    private static GameObject Clone(GameObject original, Transform parent, bool active)
+    {
+        GameObject copy = new GameObject(original.name, parent) { activeSelf = active };
+        foreach (Component component in original.components.Skip(1))
         {
-            GameObject copy = Clone(original, parent, false);
-            copy.SetActive(original.activeSelf);
-            return copy;
-        }
-
-        // Unity's serializer copies the public and [SerializeField] fields of plain values and object references.
-        private static GameObject Clone(GameObject original, Transform parent, bool active)
-        {
-            GameObject copy = new GameObject(original.name) { activeSelf = active };
-            copy.transform.SetParent(parent);
-            foreach (Component component in original.components.Skip(1))
+            Component added = copy.Add(component.GetType());
+            foreach (FieldInfo field in component.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
             {
-                Component added = copy.Add(component.GetType());
-                for (Type type = component.GetType(); type != typeof(Component); type = type.BaseType)
+                if (field.FieldType.IsValueType || field.FieldType == typeof(string) || field.FieldType.IsSubclassOf(typeof(Object)))
                 {
-                    foreach (FieldInfo field in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                    {
-                        Type t = field.FieldType;
-                        if ((field.IsPublic || field.IsDefined(typeof(SerializeField))) && (t.IsValueType || t == typeof(string) || t.IsSubclassOf(typeof(Object))))
-                        {
-                            field.SetValue(added, field.GetValue(component));
-                        }
-                    }
+                    field.SetValue(added, field.GetValue(component));
                 }
             }
-            foreach (Transform child in original.transform.children)
+        }
+        original.transform.children.ForEach(child => Clone(child.gameObject, copy.transform, child.gameObject.activeSelf));
+        return copy;
+    }
+
+    public static void Destroy(GameObject gameObject)
+    {
+        gameObject.transform.SetParent(null);
+        Engine.Remove(gameObject);
+    }
+
+    public static T FindObjectOfType<T>() => Engine.Live().OfType<T>().FirstOrDefault();
+}
+
+public class GameObject : Object
+{
+    internal static readonly List<GameObject> all = new List<GameObject>();
+    internal readonly List<Component> components = new List<Component>();
+    public bool activeSelf { get; internal set; } = true;
+    public Transform transform { get; }
+    public bool activeInHierarchy => activeSelf && (transform.parent?.gameObject.activeInHierarchy ?? true);
+
+    public GameObject(string name, Transform parent = null)
+    {
+        this.name = name;
+        transform = (Transform)Add(typeof(Transform));
+        transform.SetParent(parent);
+        all.Add(this);
+    }
+
+    internal Component Add(Type type)
+    {
+        Component component = (Component)Activator.CreateInstance(type);
+        component.gameObject = this;
+        components.Add(component);
+        return component;
+    }
+
+    public T AddComponent<T>() where T : Component
+    {
+        T component = (T)Add(typeof(T));
+        Engine.Wake(this);
+        return component;
+    }
+
+    public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
+
+    public void SetActive(bool value)
+    {
+        activeSelf = value;
+        Engine.Wake(this);
+    }
+}
+
+public class Component : Object
+{
+    public GameObject gameObject { get; internal set; }
+    public Transform transform => gameObject.transform;
+    public T GetComponent<T>() => gameObject.GetComponent<T>();
+    internal virtual string Show() => "";
+}
+
+public class Transform : Component
+{
+    internal readonly List<Transform> children = new List<Transform>();
+    public Transform parent { get; private set; }
+    public int childCount => children.Count;
+    public Transform GetChild(int index) => children[index];
+
+    public void SetParent(Transform newParent)
+    {
+        parent?.children.Remove(this);
+        parent = newParent;
+        newParent?.children.Add(this);
+    }
+}
+
+public class MonoBehaviour : Component
+{
+    public bool enabled = true;
+    internal bool awoken, started;
+    internal readonly List<Coroutine> coroutines = new List<Coroutine>();
+
+    public Coroutine StartCoroutine(IEnumerator routine)
+    {
+        Coroutine coroutine = new Coroutine { routine = routine };
+        coroutines.Add(coroutine);
+        coroutine.Step();
+        return coroutine;
+    }
+
+    public void StopCoroutine(Coroutine coroutine) => coroutines.Remove(coroutine);
+}
+
+public sealed class Coroutine
+{
+    internal IEnumerator routine;
+    internal Func<bool> waiting;
+    internal int frame;
+    internal bool done;
+
+    // To the next yield: null or a number waits a frame, WaitForSeconds engine time, an operation until it is done.
+    internal void Step()
+    {
+        frame = Time.frameCount;
+        done = true; // an exception ends it
+        done = !routine.MoveNext();
+        float until = Time.time + ((routine.Current as WaitForSeconds)?.seconds ?? 0);
+        AsyncOperation operation = routine.Current as AsyncOperation;
+        waiting = () => Time.time < until || operation?.isDone == false;
+    }
+}
+
+public class WaitForSeconds(float seconds)
+{
+    internal readonly float seconds = seconds;
+}
+
+public class AsyncOperation
+{
+    internal Task task;
+    public bool isDone => task.IsCompleted;
+}
+
+public static class Time
+{
+    public static float deltaTime, time;
+    public static int frameCount;
+}
+
+public static class Debug
+{
+    public static readonly List<string> lines = new List<string>();
+
+    public static void Log(object message)
+    {
+        lock (lines)
+        {
+            lines.Add(message + "");
+        }
+        Console.WriteLine(message);
+    }
+
+    public static void LogError(object message) => Log(message);
+}
+
+public enum RuntimePlatform { LinuxPlayer }
+
+public static class Application
+{
+    public static string companyName = "DefaultCompany", productName = "", persistentDataPath = "";
+    public static RuntimePlatform platform = RuntimePlatform.LinuxPlayer;
+}
+
+public record struct Color(float r, float g, float b, float a = 1)
+{
+    public static Color black => new Color(0, 0, 0);
+    public static Color white => new Color(1, 1, 1);
+    public static Color gray => new Color(.5f, .5f, .5f);
+    public static Color red => new Color(1, 0, 0);
+
+    public static Color Lerp(Color a, Color b, float t)
+    {
+        t = Math.Clamp(t, 0, 1);
+        return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+    }
+
+    public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
+}
+
+public static class Mathf
+{
+    public static float Ceil(float f) => MathF.Ceiling(f);
+}
+
+public record struct Rect(float x, float y, float width, float height);
+
+public static class GUILayout
+{
+    public static void BeginArea(Rect screenRect) { }
+    public static void EndArea() { }
+    public static void Label(string text) => Engine.labels.Add(text);
+}
+
+public class Sprite : Object { }
+
+// No assets ship with this stand-in: nothing is found.
+public static class Resources
+{
+    public static T Load<T>(string path) => default;
+    public static void UnloadAsset(Object asset) { }
+}
+
+public static class JsonUtility
+{
+    public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, new JsonSerializerOptions { IncludeFields = true });
+}
+
+public class SerializeField : Attribute { }
+
+public class ContextMenu(string itemName) : Attribute { }
+
+// The player loop and the renderer: the stand-in's own, called by the start and the tests.
+public static class Engine
+{
+    internal static readonly List<string> labels = new List<string>();
+
+    public static void Reset()
+    {
+        GameObject.all.Where(g => g.transform.parent == null).ToList().ForEach(Remove);
+        Time.time = 0;
+        Debug.lines.Clear();
+        MLAPI.Messaging.CustomMessagingManager.Reset();
+    }
+
+    internal static void Wake(GameObject gameObject)
+    {
+        if (gameObject.activeInHierarchy)
+        {
+            gameObject.components.OfType<MonoBehaviour>().Where(b => !b.awoken).ToList().ForEach(b =>
             {
-                Clone(child.gameObject, copy.transform, child.gameObject.activeSelf);
-            }
-            return copy;
-        }
-
-        public static void Destroy(GameObject gameObject)
-        {
-            gameObject.transform.SetParent(null);
-            Engine.Remove(gameObject);
-        }
-
-        public static T FindObjectOfType<T>()
-        {
-            return GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<T>().FirstOrDefault();
-        }
-    }
-
-    public class GameObject : Object
-    {
-        internal static readonly List<GameObject> all = new List<GameObject>();
-        internal readonly List<Component> components = new List<Component>();
-        public bool activeSelf { get; internal set; } = true;
-        public Transform transform { get; }
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        public GameObject(string name = "GameObject")
-        {
-            this.name = name;
-            transform = (Transform)Add(typeof(Transform));
-            all.Add(this);
-        }
-
-        internal Component Add(Type type)
-        {
-            Component component = (Component)Activator.CreateInstance(type);
-            component.gameObject = this;
-            components.Add(component);
-            return component;
-        }
-
-        public T AddComponent<T>() where T : Component
-        {
-            T component = (T)Add(typeof(T));
-            Engine.Wake(this);
-            return component;
-        }
-
-        public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
-
-        public void SetActive(bool value)
-        {
-            activeSelf = value;
-            Engine.Wake(this);
-        }
-    }
-
-    public class Component : Object
-    {
-        public GameObject gameObject { get; internal set; }
-        public Transform transform => gameObject.transform;
-        public T GetComponent<T>() => gameObject.GetComponent<T>();
-        internal virtual string Show() => "";
-    }
-
-    public class Transform : Component
-    {
-        internal readonly List<Transform> children = new List<Transform>();
-        public Transform parent { get; private set; }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-
-        public void SetParent(Transform newParent)
-        {
-            parent?.children.Remove(this);
-            parent = newParent;
-            newParent?.children.Add(this);
-        }
-    }
-
-    public class MonoBehaviour : Component
-    {
-        public bool enabled = true;
-        internal bool awoken, started;
-        internal readonly List<Coroutine> coroutines = new List<Coroutine>();
-
-        public Coroutine StartCoroutine(IEnumerator routine)
-        {
-            Coroutine coroutine = new Coroutine { routine = routine };
-            coroutines.Add(coroutine);
-            coroutine.Step();
-            return coroutine;
-        }
-
-        public void StopCoroutine(Coroutine coroutine) => coroutines.Remove(coroutine);
-    }
-
-    public sealed class Coroutine
-    {
-        internal IEnumerator routine;
-        internal Func<bool> waiting;
-        internal int frame;
-        internal bool done;
-
-        // Runs to the next yield: null or a number waits a frame, WaitForSeconds engine time, an operation until it is done.
-        internal void Step()
-        {
-            frame = Time.frameCount;
-            done = true;
-            if (!routine.MoveNext())
-            {
-                return;
-            }
-            done = false;
-            float until = Time.time + ((routine.Current as WaitForSeconds)?.seconds ?? 0);
-            AsyncOperation operation = routine.Current as AsyncOperation;
-            waiting = () => Time.time < until || operation != null && !operation.isDone;
-        }
-    }
-
-    public class WaitForSeconds
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) => this.seconds = seconds;
-    }
-
-    public class AsyncOperation
-    {
-        internal Task task;
-        public bool isDone => task.IsCompleted;
-    }
-
-    public static class Time
-    {
-        public static float deltaTime, time;
-        public static int frameCount;
-    }
-
-    public static class Debug
-    {
-        public static readonly List<string> lines = new List<string>();
-
-        public static void Log(object message)
-        {
-            lock (lines)
-            {
-                lines.Add(message + "");
-            }
-            Console.WriteLine(message);
-        }
-
-        public static void LogError(object message) => Log(message);
-    }
-
-    public enum RuntimePlatform { LinuxPlayer }
-
-    public static class Application
-    {
-        public static string companyName = "DefaultCompany", productName = "", persistentDataPath = "";
-        public static RuntimePlatform platform = RuntimePlatform.LinuxPlayer;
-    }
-
-    public struct Color
-    {
-        public float r, g, b, a;
-        public Color(float r, float g, float b, float a = 1) => (this.r, this.g, this.b, this.a) = (r, g, b, a);
-        public static Color black => new Color(0, 0, 0);
-        public static Color white => new Color(1, 1, 1);
-        public static Color gray => new Color(.5f, .5f, .5f);
-        public static Color red => new Color(1, 0, 0);
-
-        public static Color Lerp(Color a, Color b, float t)
-        {
-            t = Math.Clamp(t, 0, 1);
-            return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-        }
-
-        public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
-    }
-
-    public static class Mathf
-    {
-        public static float Ceil(float f) => MathF.Ceiling(f);
-    }
-
-    public struct Rect
-    {
-        public float x, y, width, height;
-        public Rect(float x, float y, float width, float height) => (this.x, this.y, this.width, this.height) = (x, y, width, height);
-    }
-
-    public static class GUILayout
-    {
-        public static void BeginArea(Rect screenRect) { }
-        public static void EndArea() { }
-        public static void Label(string text) => Engine.labels.Add(text);
-    }
-
-    public class Sprite : Object { }
-
-    // No assets ship with this stand-in: nothing is found.
-    public static class Resources
-    {
-        public static T Load<T>(string path) where T : Object => null;
-        public static void UnloadAsset(Object asset) { }
-    }
-
-    public static class JsonUtility
-    {
-        public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, new JsonSerializerOptions { IncludeFields = true });
-    }
-
-    public class SerializeField : Attribute { }
-
-    public class ContextMenu : Attribute
-    {
-        public ContextMenu(string itemName) { }
-    }
-
-    // The player loop and the renderer; the stand-in's own, called by the start and the tests.
-    public static class Engine
-    {
-        internal static readonly List<string> labels = new List<string>();
-
-        public static void Reset()
-        {
-            GameObject.all.Where(g => g.transform.parent == null).ToList().ForEach(Remove);
-            Time.time = 0;
-            labels.Clear();
-            Debug.lines.Clear();
-            MLAPI.Messaging.CustomMessagingManager.Reset();
-        }
-
-        internal static void Wake(GameObject gameObject)
-        {
-            if (!gameObject.activeInHierarchy)
-            {
-                return;
-            }
-            foreach (MonoBehaviour behaviour in gameObject.components.OfType<MonoBehaviour>().Where(b => !b.awoken).ToList())
-            {
-                behaviour.awoken = true;
-                Call(behaviour, "Awake");
-            }
+                b.awoken = true;
+                Call(b, "Awake");
+            });
             gameObject.transform.children.ToList().ForEach(child => Wake(child.gameObject));
         }
+    }
 
-        internal static void Remove(GameObject gameObject)
+    internal static void Remove(GameObject gameObject)
+    {
+        GameObject.all.Remove(gameObject);
+        gameObject.components.OfType<MonoBehaviour>().Where(b => b.awoken).ToList().ForEach(b => Call(b, "OnDestroy"));
+        gameObject.transform.children.ForEach(child => Remove(child.gameObject));
+    }
+
+    // An exception in a script is logged and the frame goes on.
+    private static void Call(MonoBehaviour behaviour, string method) => Run(() => behaviour.GetType()
+        .GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(behaviour, null));
+
+    private static void Run(Action action)
+    {
+        try
         {
-            gameObject.destroyed = true;
-            GameObject.all.Remove(gameObject);
-            foreach (MonoBehaviour behaviour in gameObject.components.OfType<MonoBehaviour>().Where(b => b.awoken))
-            {
-                Call(behaviour, "OnDestroy");
-            }
-            gameObject.transform.children.ForEach(child => Remove(child.gameObject));
+            action();
         }
-
-        private static void Call(MonoBehaviour behaviour, string method)
+        catch (Exception e)
         {
-            Run(() => behaviour.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(behaviour, null));
+            Debug.LogError(e.InnerException ?? e);
         }
+    }
 
-        // An exception in a script is logged and the frame goes on.
-        private static void Run(Action action)
+    public static void Frame(float deltaTime)
+    {
+        Time.deltaTime = deltaTime;
+        Time.time += deltaTime;
+        Time.frameCount++;
+        Live().Where(b => !b.started).ToList().ForEach(b =>
         {
-            try
-            {
-                action();
-            }
-            catch (Exception e)
-            {
-                Debug.LogError(e.InnerException ?? e);
-            }
+            b.started = true;
+            Call(b, "Start");
+        });
+        Live().ForEach(b => Call(b, "Update"));
+        foreach (MonoBehaviour behaviour in Live())
+        {
+            behaviour.coroutines.Where(c => c.frame != Time.frameCount && !c.waiting()).ToList().ForEach(c => Run(c.Step));
+            behaviour.coroutines.RemoveAll(c => c.done);
         }
+        labels.Clear();
+        Live().ForEach(b => Call(b, "OnGUI"));
+    }
 
-        public static void Frame(float deltaTime)
-        {
-            Time.deltaTime = deltaTime;
-            Time.time += deltaTime;
-            Time.frameCount++;
-            foreach (MonoBehaviour behaviour in Live().Where(b => !b.started))
-            {
-                behaviour.started = true;
-                Call(behaviour, "Start");
-            }
-            Live().ForEach(b => Call(b, "Update"));
-            foreach (MonoBehaviour behaviour in Live())
-            {
-                foreach (Coroutine coroutine in behaviour.coroutines.Where(c => c.frame != Time.frameCount && !c.waiting()).ToList())
-                {
-                    Run(coroutine.Step);
-                }
-                behaviour.coroutines.RemoveAll(c => c.done);
-            }
-            labels.Clear();
-            Live().ForEach(b => Call(b, "OnGUI"));
-        }
+    internal static List<MonoBehaviour> Live()
+    {
+        return GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<MonoBehaviour>().Where(b => b.enabled).ToList();
+    }
 
-        private static List<MonoBehaviour> Live()
-        {
-            return GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<MonoBehaviour>().Where(b => b.enabled).ToList();
-        }
+    // The active objects as text: names, what their components show, and the last OnGUI labels.
+    public static string Render()
+    {
+        StringBuilder text = new StringBuilder();
+        GameObject.all.Where(g => g.transform.parent == null).ToList().ForEach(g => Render(g, text, 0));
+        labels.ForEach(label => text.AppendLine("GUI: " + label));
+        return text.ToString();
+    }
 
-        // The active objects as text: names, what their components show, and the last OnGUI labels.
-        public static string Render()
+    private static void Render(GameObject gameObject, StringBuilder text, int depth)
+    {
+        if (gameObject.activeSelf)
         {
-            StringBuilder text = new StringBuilder();
-            GameObject.all.Where(g => g.transform.parent == null).ToList().ForEach(g => Render(g, text, 0));
-            labels.ForEach(label => text.AppendLine("GUI: " + label));
-            return text.ToString();
-        }
-
-        private static void Render(GameObject gameObject, StringBuilder text, int depth)
-        {
-            if (!gameObject.activeSelf)
-            {
-                return;
-            }
             text.Append(' ', depth * 2).Append(gameObject.name).AppendJoin("", gameObject.components.Select(c => c.Show())).AppendLine();
             gameObject.transform.children.ForEach(child => Render(child.gameObject, text, depth + 1));
         }

@@ -39,7 +39,7 @@ namespace UnityEngine.UI
         public Action onClick;
         internal override string Show() => interactable ? " Button" : " Button (not interactable)";
 
-        // A user's click: only an interactable button that is shown answers it.
+        // A user's click: only an interactable button on screen answers it.
         public void Click()
         {
             if (interactable && gameObject.activeInHierarchy)
@@ -62,40 +62,31 @@ namespace UnityEngine.EventSystems
 
 namespace UnityEngine.Networking
 {
-    public class DownloadHandler
+    public class DownloadHandlerBuffer
     {
-        public byte[] data { get; internal set; }
+        public byte[] data;
     }
 
-    public class DownloadHandlerBuffer : DownloadHandler { }
-
-    public class UnityWebRequest
+    public class UnityWebRequest(string url)
     {
         public enum Result { InProgress, Success, ConnectionError }
 
         private static readonly HttpClient http = new HttpClient();
-        private readonly string url;
-        public DownloadHandler downloadHandler;
-        public Result result { get; private set; }
-        public string error { get; private set; }
+        public DownloadHandlerBuffer downloadHandler;
+        public Result result;
+        public string error;
 
-        public UnityWebRequest(string url) => this.url = url;
-
-        public AsyncOperation SendWebRequest()
+        public AsyncOperation SendWebRequest() => new AsyncOperation { task = Task.Run(async () =>
         {
-            return new AsyncOperation { task = Task.Run(async () =>
+            try
             {
-                try
-                {
-                    downloadHandler.data = await http.GetByteArrayAsync(url);
-                    result = Result.Success;
-                }
-                catch (Exception e)
-                {
-                    error = e.Message;
-                    result = Result.ConnectionError;
-                }
-            }) };
-        }
+                downloadHandler.data = await http.GetByteArrayAsync(url);
+                result = Result.Success;
+            }
+            catch (Exception e)
+            {
+                (error, result) = (e.Message, Result.ConnectionError);
+            }
+        }) };
     }
 }

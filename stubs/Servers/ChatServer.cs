@@ -1,5 +1,5 @@
-// Stand-in for Twitch chat: a small IRC server (NICK, PASS, JOIN with its confirmation, PART, PRIVMSG
-// relayed to the channel's other members, PING, QUIT). Not Twitch's server.
+// Stand-in for Twitch chat: a small IRC server (NICK, PASS, JOIN with its confirmation, PART, PRIVMSG relayed to
+// the channel's other members, PING, QUIT). Not Twitch's server.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -13,49 +13,37 @@ public class ChatServer
     private class Member
     {
         public StreamWriter writer;
-        public string nick = "*";
+        public string nick;
         public HashSet<string> channels = new HashSet<string>();
     }
 
-    private readonly TcpListener listener;
     private readonly List<Member> members = new List<Member>();
+    public readonly IPEndPoint EndPoint;
 
     // Every message posted: channel, sender, text.
     public event Action<string, string, string> Posted;
 
     public ChatServer(IPEndPoint endPoint)
     {
-        listener = new TcpListener(endPoint);
+        TcpListener listener = new TcpListener(endPoint);
         listener.Start();
-        Task.Run(Accept);
-        Log.Write("chat: listening on " + listener.LocalEndpoint);
+        EndPoint = (IPEndPoint)listener.LocalEndpoint;
+        Log.Write("chat: on " + EndPoint);
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                TcpClient client = await listener.AcceptTcpClientAsync();
+                _ = Task.Run(() => Serve(client));
+            }
+        });
     }
-
-    public IPEndPoint EndPoint => (IPEndPoint)listener.LocalEndpoint;
 
     public List<string> Channels()
     {
         lock (members)
         {
             return members.SelectMany(m => m.channels).Distinct().ToList();
-        }
-    }
-
-    public void Stop()
-    {
-        listener.Stop();
-        lock (members)
-        {
-            members.ForEach(m => m.writer.Close());
-        }
-    }
-
-    private async Task Accept()
-    {
-        while (true)
-        {
-            TcpClient client = await listener.AcceptTcpClientAsync();
-            _ = Task.Run(() => Serve(client));
         }
     }
 
@@ -69,20 +57,18 @@ public class ChatServer
         try
         {
             StreamReader reader = new StreamReader(client.GetStream());
-            string line;
-            while ((line = reader.ReadLine()) != null)
+            for (string line; (line = reader.ReadLine()) != null && line != "QUIT";)
             {
                 string[] words = line.Split(' ', 3);
                 string channel = words.Length > 1 ? words[1].ToLower() : "";
-                switch (words[0].ToUpper())
+                switch (words[0])
                 {
                     case "NICK":
                         member.nick = words[1];
                         break;
                     case "JOIN":
                         member.channels.Add(channel);
-                        Send(member, ":" + member.nick + "!" + member.nick + "@" + member.nick + " JOIN " + channel);
-                        Log.Write("chat: " + member.nick + " joined " + channel);
+                        Send(member, member.nick, "JOIN " + channel);
                         break;
                     case "PART":
                         member.channels.Remove(channel);
@@ -91,21 +77,19 @@ public class ChatServer
                         Post(channel, member.nick, line.Substring(line.IndexOf(" :") + 2), member);
                         break;
                     case "PING":
-                        Send(member, "PONG" + line.Substring(4));
-                        break;
-                    case "QUIT":
-                        client.Close();
+                        Send(member, "tmi", "PONG" + line.Substring(4));
                         break;
                 }
             }
         }
-        catch (Exception e) when (e is IOException || e is ObjectDisposedException)
+        catch (IOException)
         {
         }
         lock (members)
         {
             members.Remove(member);
         }
+        client.Close();
         Log.Write("chat: " + member.nick + " left");
     }
 
@@ -115,23 +99,16 @@ public class ChatServer
         Log.Write("chat: " + channel + " <" + sender + "> " + text);
         lock (members)
         {
-            members.Where(m => m != from && m.channels.Contains(channel)).ToList()
-                .ForEach(m => Send(m, ":" + sender + "!" + sender + "@" + sender + " PRIVMSG " + channel + " :" + text));
+            members.Where(m => m != from && m.channels.Contains(channel)).ToList().ForEach(m => Send(m, sender, "PRIVMSG " + channel + " :" + text));
         }
         Posted?.Invoke(channel, sender, text);
     }
 
-    private static void Send(Member member, string line)
+    private static void Send(Member member, string sender, string message)
     {
-        try
+        lock (member)
         {
-            lock (member)
-            {
-                member.writer.WriteLine(line);
-            }
-        }
-        catch (Exception e) when (e is IOException || e is ObjectDisposedException)
-        {
+            member.writer.WriteLine(":" + sender + "!" + sender + "@" + sender + " " + message);
         }
     }
 }

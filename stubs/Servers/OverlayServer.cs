@@ -1,6 +1,6 @@
-// Stand-in for the streamer's Stream Overlay server and its relay, on one port, over the MLAPI stand-in's
-// frames; it serves its models folder over HTTP and, in the chat as the streamer, sends its address to a
-// viewer whose code the companion confirmed. Not the real server.
+// Stand-in for the streamer's Stream Overlay server and its relay, on one port, over the MLAPI stand-in's frames;
+// it serves its models folder over HTTP and, in the chat as the streamer, sends its address to a viewer whose
+// code the companion confirmed. Not the real server.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -18,6 +18,7 @@ public class OverlayServer
 {
     private const string Confirmation = " successfully connected via Stream Overlay Companion.";
     private readonly TcpListener listener;
+    public readonly IPEndPoint EndPoint;
     private readonly HttpListener http = new HttpListener();
     private readonly string httpPrefix, models, avatarType;
     private readonly List<NetworkClient> clients = new List<NetworkClient>();
@@ -29,18 +30,28 @@ public class OverlayServer
         (this.httpPrefix, this.models, this.avatarType) = (httpPrefix, models, avatarType);
         listener = new TcpListener(endPoint);
         listener.Start();
-        Task.Run(Accept);
+        EndPoint = (IPEndPoint)listener.LocalEndpoint;
+        Task.Run(async () =>
+        {
+            while (true)
+            {
+                NetworkClient client = new NetworkClient(await listener.AcceptTcpClientAsync());
+                lock (clients)
+                {
+                    clients.Add(client);
+                }
+                _ = Task.Run(() => client.Receive((kind, payload) => OnFrame(client, kind, payload)));
+            }
+        });
         http.Prefixes.Add(httpPrefix);
         http.Start();
-        Task.Run(ServeFiles);
+        Task.Run(ServeModels);
         if (chat != null)
         {
             chat.Posted += (channel, sender, text) => OnChat(chat, channel, sender, text);
         }
-        Log.Write("overlay: listening on " + listener.LocalEndpoint + ", models at " + httpPrefix);
+        Log.Write("overlay: on " + EndPoint + ", models at " + httpPrefix);
     }
-
-    public IPEndPoint EndPoint => (IPEndPoint)listener.LocalEndpoint;
 
     public void Stop()
     {
@@ -52,7 +63,7 @@ public class OverlayServer
         }
     }
 
-    // A viewer's 5-letter message is their code; once the companion confirms it, the address goes to them encrypted with it.
+    // A viewer's 5-letter message is their code; once the companion confirms it, the address goes out encrypted with it.
     private void OnChat(ChatServer chat, string channel, string sender, string text)
     {
         string code;
@@ -67,61 +78,47 @@ public class OverlayServer
                 return;
             }
         }
-        (string iv, string cipher) = SimpleAESEncryption.Encrypt(EndPoint.Address + ":" + EndPoint.Port, code);
+        (string iv, string cipher) = SimpleAESEncryption.Encrypt(EndPoint.ToString(), code);
         chat.Post(channel, channel.TrimStart('#'), "&" + iv + " " + cipher);
     }
 
-    private async Task Accept()
+    private void OnFrame(NetworkClient client, byte kind, byte[] payload)
     {
-        while (true)
+        BinaryReader reader = new BinaryReader(new MemoryStream(payload));
+        if (kind == NetworkClient.Connect)
         {
-            TcpClient tcp = await listener.AcceptTcpClientAsync();
-            NetworkClient client = new NetworkClient(tcp);
+            Log.Write("overlay: connection data " + Encoding.ASCII.GetString(payload));
+            client.Send(NetworkClient.Connect, BitConverter.GetBytes(++lastClientId));
+            client.Send(NetworkClient.Unnamed, Payload(writer => writer.Write("Welcome to the Stream Overlay server")));
+            client.Send(NetworkClient.Spawn, Payload(writer =>
+            {
+                writer.Write(1);
+                writer.Write("avatarType");
+                writer.Write(avatarType);
+            }));
+        }
+        else if (kind == NetworkClient.Named && reader.ReadString() == "requestAvatar")
+        {
+            string type = Encoding.ASCII.GetString(reader.ReadBytes(reader.Read7BitEncodedInt()));
+            string zip = Path.Combine(models, Path.GetFileName(type) + ".zip");
+            Log.Write("overlay: requestAvatar " + type);
+            if (File.Exists(zip))
+            {
+                using ZipArchive archive = ZipFile.OpenRead(zip);
+                SendNamed("avatarResponse", type + (archive.Entries.Any(e => e.Name.EndsWith(".vrm")) ? "?VRM?" : "?OBJ?") + httpPrefix + Path.GetFileName(zip));
+            }
+        }
+        else if (kind == NetworkClient.Raw)
+        {
+            reader.ReadInt32();
+            Log.Write("overlay: join room " + reader.ReadString());
+        }
+        else if (kind == NetworkClient.Lost)
+        {
             lock (clients)
             {
-                clients.Add(client);
+                clients.Remove(client);
             }
-            _ = Task.Run(() => client.Receive((kind, payload) => OnFrame(client, kind, new BinaryReader(new MemoryStream(payload)))));
-        }
-    }
-
-    private void OnFrame(NetworkClient client, byte kind, BinaryReader reader)
-    {
-        switch (kind)
-        {
-            case NetworkClient.Connect:
-                Log.Write("overlay: connection data " + Encoding.ASCII.GetString(((MemoryStream)reader.BaseStream).ToArray()));
-                client.Send(NetworkClient.Connect, BitConverter.GetBytes(++lastClientId));
-                client.Send(NetworkClient.Unnamed, Payload(writer => writer.Write("Welcome to the Stream Overlay server")));
-                client.Send(NetworkClient.Spawn, Payload(writer =>
-                {
-                    writer.Write(1);
-                    writer.Write("avatarType");
-                    writer.Write(avatarType);
-                }));
-                break;
-            case NetworkClient.Named when reader.ReadString() == "requestAvatar":
-                string type = Encoding.ASCII.GetString(reader.ReadBytes(reader.Read7BitEncodedInt()));
-                string zip = Path.Combine(models, Path.GetFileName(type) + ".zip");
-                Log.Write("overlay: requestAvatar " + type);
-                if (File.Exists(zip))
-                {
-                    using ZipArchive archive = ZipFile.OpenRead(zip);
-                    string modelType = archive.Entries.Any(e => e.Name.EndsWith(".vrm", StringComparison.OrdinalIgnoreCase)) ? "VRM" : "OBJ";
-                    SendNamed("avatarResponse", type + "?" + modelType + "?" + httpPrefix + Path.GetFileName(zip));
-                }
-                break;
-            case NetworkClient.Raw:
-                reader.ReadInt32();
-                Log.Write("overlay: join room " + reader.ReadString());
-                break;
-            case NetworkClient.Lost:
-                lock (clients)
-                {
-                    clients.Remove(client);
-                }
-                Log.Write("overlay: a viewer left");
-                break;
         }
     }
 
@@ -147,7 +144,7 @@ public class OverlayServer
         return payload.ToArray();
     }
 
-    private async Task ServeFiles()
+    private async Task ServeModels()
     {
         while (http.IsListening)
         {
