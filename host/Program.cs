@@ -1,19 +1,14 @@
 // The start: builds the scene, runs its frames in real time and takes typed commands as a user's clicks.
 // Settings: chat=<address:port> relay=<address:port> data=<folder>.
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
 using System.Diagnostics;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using UnityEngine;
 
 Dictionary<string, string> settings = args.Select(arg => arg.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1]);
 Scene scene = new Scene(settings.GetValueOrDefault("chat", "127.0.0.1:6667"), settings.GetValueOrDefault("relay", "127.0.0.1:7777"),
     settings.GetValueOrDefault("data", "data"));
 BlockingCollection<string> commands = new BlockingCollection<string>();
-Task.Run(() =>
+_ = Task.Run(() =>
 {
     for (string line; (line = Console.ReadLine()) != null;)
     {

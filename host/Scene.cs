@@ -1,7 +1,5 @@
 // The start's scene: the objects, components and serialized fields that Unity's scene would hold, built in code,
 // and the clicks a user makes, taken as typed commands.
-using System;
-using System.Collections.Generic;
 using System.Reflection;
 using MLAPI;
 using MLAPI.Transports.UNET;
@@ -25,44 +23,38 @@ public class Scene
         RelayTransport.RelayAddress = relay.Split(':')[0];
         RelayTransport.RelayPort = int.Parse(relay.Split(':')[1]);
 
-        // The prefabs, under an inactive root as assets are; the scene's roots stay inactive until their fields are set.
-        Transform prefabs = Inactive("Prefabs").transform;
-        GameObject toastPrefab = Child("Toast", prefabs);
-        toastPrefab.AddComponent<Toast>();
-        Child("Icon", toastPrefab.transform).AddComponent<Image>().gameObject.AddComponent<LayoutElement>().preferredHeight = 48;
-        Child("Text", Child("Body", toastPrefab.transform).transform).AddComponent<Text>().gameObject.AddComponent<LayoutElement>();
+        // The prefabs, under an inactive root as assets are.
+        GameObject prefabs = Child("Prefabs", null);
+        prefabs.SetActive(false);
+        GameObject toastPrefab = Child("Toast", prefabs, typeof(Toast));
+        Child("Icon", toastPrefab, typeof(Image), typeof(LayoutElement)).GetComponent<LayoutElement>().preferredHeight = 48;
+        Child("Text", Child("Body", toastPrefab), typeof(Text), typeof(LayoutElement));
         GameObject nameContainerPrefab = Child("NameContainer", prefabs), avatarDummyPrefab = Child("AvatarDummy", prefabs);
         List<GameObject> avatarPrefabs = [Child("AvatarCat", prefabs), Child("AvatarDog", prefabs)];
-        GameObject player = Child("Player", prefabs);
-        player.AddComponent<NetworkPlayer>();
-        player.AddComponent<NetworkPlayerController>();
 
-        GameObject canvas = Inactive("Canvas");
-        GameObject loginPanel = Child("LoginPanel", canvas.transform);
+        GameObject canvas = Child("Canvas", null), loginPanel = Child("LoginPanel", canvas);
         twitchChatButton = NewButton("TwitchChatTab", loginPanel);
         directButton = NewButton("DirectTab", loginPanel);
         directButton.GetComponent<Image>().color = Color.gray;
         Text channelIpLabel = NewText("Label", loginPanel, "Channel");
-        channelIpInput = Child("Input", loginPanel.transform).AddComponent<InputField>();
+        channelIpInput = Child("Input", loginPanel, typeof(InputField)).GetComponent<InputField>();
         Text channelIpPlaceholder = NewText("Placeholder", channelIpInput.gameObject, "Enter Channel Name");
         connectButton = NewButton("Connect", loginPanel);
-        GameObject codePanel = Child("CodePanel", canvas.transform);
+        GameObject codePanel = Child("CodePanel", canvas);
         codePanel.SetActive(false);
         Text codeText = NewText("Code", codePanel, ""), codeTimer = NewText("Timer", codePanel, "");
         cancelButton = NewButton("Cancel", codePanel);
-        Transform nameCanvas = Child("Names", canvas.transform).transform;
-        toastParent = Child("Toasts", canvas.transform).transform;
+        Transform nameCanvas = Child("Names", canvas).transform;
+        toastParent = Child("Toasts", canvas).transform;
 
-        GameObject networkManager = Inactive("NetworkManager");
-        networkManager.AddComponent<NetworkManager>().NetworkConfig.PlayerPrefab = player;
-        networkManager.AddComponent<UNetTransport>();
-
-        GameObject companion = Inactive("Companion");
-        controller = companion.AddComponent<StreamOverlayCompanionController>();
-        TwitchChat chat = companion.AddComponent<TwitchChat>();
-        ObjOrganizer objOrganizer = companion.AddComponent<ObjOrganizer>();
-        VRMOrganizer vrmOrganizer = companion.AddComponent<VRMOrganizer>();
-        Serialize(companion.AddComponent<Toaster>(), new { toastPrefab, toastParent });
+        GameObject networkManager = Child("NetworkManager", null, typeof(NetworkManager), typeof(UNetTransport));
+        networkManager.GetComponent<NetworkManager>().NetworkConfig.PlayerPrefab = Child("Player", prefabs, typeof(NetworkPlayer), typeof(NetworkPlayerController));
+        GameObject companion = Child("Companion", null, typeof(StreamOverlayCompanionController), typeof(TwitchChat), typeof(ObjOrganizer), typeof(VRMOrganizer), typeof(Toaster));
+        controller = companion.GetComponent<StreamOverlayCompanionController>();
+        TwitchChat chat = companion.GetComponent<TwitchChat>();
+        ObjOrganizer objOrganizer = companion.GetComponent<ObjOrganizer>();
+        VRMOrganizer vrmOrganizer = companion.GetComponent<VRMOrganizer>();
+        Serialize(companion.GetComponent<Toaster>(), new { toastPrefab, toastParent });
         Serialize(chat, new { server = chatServer.Split(':')[0], port = int.Parse(chatServer.Split(':')[1]) });
         Serialize(controller, new
         {
@@ -73,9 +65,6 @@ public class Scene
         directButton.onClick = controller.OnClickDirectTab;
         connectButton.onClick = controller.ConnectToChatOrDirect;
         cancelButton.onClick = controller.CancelCodeVerification;
-        canvas.SetActive(true);
-        networkManager.SetActive(true);
-        companion.SetActive(true);
     }
 
     public void Command(string line)
@@ -95,25 +84,18 @@ public class Scene
         }
     }
 
-    private static GameObject Inactive(string name)
+    private static GameObject Child(string name, GameObject parent, params Type[] components)
     {
-        GameObject root = new GameObject(name);
-        root.SetActive(false);
-        return root;
+        GameObject child = new GameObject(name, parent?.transform);
+        Array.ForEach(components, type => child.AddComponent(type));
+        return child;
     }
 
-    private static GameObject Child(string name, Transform parent) => new GameObject(name, parent);
-
-    private static Button NewButton(string name, GameObject parent)
-    {
-        GameObject button = Child(name, parent.transform);
-        button.AddComponent<Image>();
-        return button.AddComponent<Button>();
-    }
+    private static Button NewButton(string name, GameObject parent) => Child(name, parent, typeof(Image), typeof(Button)).GetComponent<Button>();
 
     private static Text NewText(string name, GameObject parent, string text)
     {
-        Text component = Child(name, parent.transform).AddComponent<Text>();
+        Text component = Child(name, parent, typeof(Text)).GetComponent<Text>();
         component.text = text;
         return component;
     }

@@ -1,9 +1,5 @@
-using System;
 using System.Collections;
-using System.Collections.Generic;
-using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using UnityEngine;
 
 // What ObjOrganizer and VRMOrganizer share: an avatar is a folder <base>/<name>/ holding a model file of the organizer's type.

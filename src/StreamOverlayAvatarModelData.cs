@@ -1,4 +1,3 @@
-using System;
 
 [Serializable]
 public class StreamOverlayAvatarModelData

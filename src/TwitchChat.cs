@@ -1,8 +1,5 @@
-using System;
 using System.Collections.Concurrent;
-using System.IO;
 using System.Net.Sockets;
-using System.Threading.Tasks;
 using UnityEngine;
 
 // Twitch chat over IRC: joins the channel, hands on the confirmed join and each message on the main thread.

@@ -1,5 +1,3 @@
-using System.IO;
-using System.Linq;
 
 public static class UtilString
 {

@@ -1,7 +1,5 @@
 // Stand-ins for the runtime OBJ and VRM model importers: they check the file's format and give a blank
 // GameObject named after the file, or null. No mesh is read: there is no renderer here.
-using System.IO;
-using System.Linq;
 using System.Text;
 using UnityEngine;
 

@@ -1,12 +1,7 @@
 // Stand-in for MLAPI (Unity's networking library), client side, with its UNET and relay transports: TCP to the
 // given address with frames of this stand-in's own ([int length][byte kind][payload]). Only what this program calls.
-using System;
 using System.Collections.Concurrent;
-using System.Collections.Generic;
-using System.IO;
-using System.Linq;
 using System.Net.Sockets;
-using System.Threading.Tasks;
 using MLAPI.Connection;
 using MLAPI.Messaging;
 using MLAPI.NetworkVariable;

@@ -1,13 +1,9 @@
 // Stand-in for the Unity engine (UnityEngine): objects, the scripts' lifecycle, coroutines, frames run by a
 // call (Engine.Frame) and a plain text renderer (Engine.Render). Only what this program calls.
-using System;
 using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.Json;
-using System.Threading.Tasks;
 
 namespace UnityEngine;
 
@@ -17,15 +13,15 @@ public class Object
 
     public static GameObject Instantiate(GameObject original, Transform parent = null)
     {
-        GameObject copy = Clone(original, parent, false);
-        copy.SetActive(original.activeSelf);
+        GameObject copy = Clone(original, parent);
+        Engine.Wake(copy);
         return copy;
     }
 
     // As Unity's serializer: the fields of plain values and object references (a prefab holds no other state).
-    private static GameObject Clone(GameObject original, Transform parent, bool active)
+    private static GameObject Clone(GameObject original, Transform parent)
     {
-        GameObject copy = new GameObject(original.name, parent) { activeSelf = active };
+        GameObject copy = new GameObject(original.name, parent) { activeSelf = original.activeSelf };
         foreach (Component component in original.components.Skip(1))
         {
             Component added = copy.Add(component.GetType());
@@ -37,7 +33,7 @@ public class Object
                 }
             }
         }
-        original.transform.children.ForEach(child => Clone(child.gameObject, copy.transform, child.gameObject.activeSelf));
+        original.transform.children.ForEach(child => Clone(child.gameObject, copy.transform));
         return copy;
     }
 
@@ -74,12 +70,14 @@ public class GameObject : Object
         return component;
     }
 
-    public T AddComponent<T>() where T : Component
+    public Component AddComponent(Type componentType)
     {
-        T component = (T)Add(typeof(T));
+        Component component = Add(componentType);
         Engine.Wake(this);
         return component;
     }
+
+    public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
     public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
 
@@ -236,7 +234,10 @@ public static class JsonUtility
 
 public class SerializeField : Attribute { }
 
-public class ContextMenu(string itemName) : Attribute { }
+public class ContextMenu(string itemName) : Attribute
+{
+    public string menuItem = itemName;
+}
 
 // The player loop and the renderer: the stand-in's own, called by the start and the tests.
 public static class Engine

@@ -1,8 +1,5 @@
 // Stand-ins for Unity's UI (UnityEngine.UI), its event system (UnityEngine.EventSystems) and its web requests
 // (UnityEngine.Networking, handed on to HttpClient). Only what this program calls.
-using System;
-using System.Net.Http;
-using System.Threading.Tasks;
 
 namespace UnityEngine.UI
 {
