@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 using System.Net.Sockets;
 using UnityEngine;
 
-// Twitch chat over IRC: joins the channel, hands on the confirmed join and each message on the main thread.
+// Twitch chat over IRC: hands on the confirmed join and each message on the main thread, from Update.
 public class TwitchChat : MonoBehaviour
 {
     [SerializeField] private string server = "irc.chat.twitch.tv";
@@ -22,7 +22,7 @@ public class TwitchChat : MonoBehaviour
     {
         StopChat();
         channel = "#" + channelName.ToLower();
-        login = nick != "" ? nick.ToLower() : "justinfan" + new Random().Next(10000, 100000);
+        login = nick != "" ? nick.ToLower() : "justinfan" + new System.Random().Next(10000, 100000);
         this.onConnected = onConnected;
         this.onMessage = onMessage;
         TcpClient tcp = client = new TcpClient();
@@ -37,18 +37,12 @@ public class TwitchChat : MonoBehaviour
             tcp.Connect(server, port);
             StreamReader reader = new StreamReader(tcp.GetStream());
             StreamWriter chatWriter = new StreamWriter(tcp.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
-            if (oauthToken != "")
-            {
-                chatWriter.WriteLine("PASS " + oauthToken);
-            }
-            chatWriter.WriteLine("NICK " + login);
-            chatWriter.WriteLine("JOIN " + channel);
+            chatWriter.Write((oauthToken != "" ? "PASS " + oauthToken + "\r\n" : "") + "NICK " + login + "\r\nJOIN " + channel + "\r\n");
             if (client == tcp)
             {
                 writer = chatWriter;
             }
-            string line;
-            while ((line = reader.ReadLine()) != null)
+            for (string line; (line = reader.ReadLine()) != null;)
             {
                 if (line.StartsWith("PING"))
                 {
@@ -57,29 +51,24 @@ public class TwitchChat : MonoBehaviour
                 queue.Enqueue(line);
             }
         }
-        catch (Exception e) when (e is IOException || e is SocketException || e is ObjectDisposedException)
+        catch (Exception e)
         {
             Debug.Log("TwitchChat: " + e.Message);
         }
     }
 
+    // ":sender!user@host COMMAND #channel :text"
     private void Update()
     {
-        string line;
-        while (lines.TryDequeue(out line))
+        while (lines.TryDequeue(out string line))
         {
-            // ":sender!user@host COMMAND #channel :text"
             string[] parts = line.Split(' ', 4);
-            if (!line.StartsWith(":") || parts.Length < 3)
-            {
-                continue;
-            }
-            string sender = parts[0].Substring(1).Split('!')[0];
-            if (parts[1] == "JOIN" && sender.Equals(login, StringComparison.OrdinalIgnoreCase))
+            string sender = parts[0].Split('!')[0].TrimStart(':');
+            if (parts.Length > 2 && parts[1] == "JOIN" && sender == login)
             {
                 onConnected();
             }
-            else if (parts[1] == "PRIVMSG" && parts.Length == 4)
+            else if (parts.Length > 3 && parts[1] == "PRIVMSG")
             {
                 onMessage(sender, parts[3].Substring(1));
             }

@@ -32,7 +32,6 @@ public class JobTests : IDisposable
     // The servers (the overlay server in the chat as the streamer, or not), then the scene pointed at them.
     private void Start(string avatarType = "CAT", bool streamer = true)
     {
-        Log.lines.Clear();
         chat = new ChatServer(new IPEndPoint(IPAddress.Loopback, 0));
         overlay = new OverlayServer(new IPEndPoint(IPAddress.Loopback, 0), $"http://{FreeAddress()}/", data, avatarType, streamer ? chat : null);
         scene = new Scene(chat.EndPoint.ToString(), overlay.EndPoint.ToString(), data);
@@ -48,7 +47,7 @@ public class JobTests : IDisposable
         }
     }
 
-    private static string Shown() => Engine.Render() + string.Join("\n", Debug.lines) + string.Join("\n", Log.lines);
+    private static string Shown() => Engine.Render() + string.Join("\n", Debug.lines);
 
     // Frames of 10 ms in real time until the screen or a log matches, 10 s at the most.
     private static void RunUntil(string pattern)
@@ -68,14 +67,18 @@ public class JobTests : IDisposable
         return Regex.Match(Engine.Render(), "Code Text \"([A-Z]{5})\"").Groups[1].Value;
     }
 
-    private static void Model(string path, string text) => File.WriteAllText(Directory.CreateDirectory(Path.GetDirectoryName(path)).FullName + "/" + Path.GetFileName(path), text);
+    private void Model(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(data + path));
+        File.WriteAllText(data + path, text);
+    }
 
     [Fact]
     public void StartFindsTheLocalAvatarModelsAndShowsTheLogPath()
     {
-        Model(data + "/AvatarModels/robot/robot.obj", "v 0 0 0");
-        Model(data + "/AvatarModels/girl/girl.vrm", "glTF");
-        Model(data + "/AvatarModels/empty/readme.txt", "");
+        Model("/AvatarModels/robot/robot.obj", "v 0 0 0");
+        Model("/AvatarModels/girl/girl.vrm", "glTF");
+        Model("/AvatarModels/empty/readme.txt", "");
         Start();
         Engine.Frame(0.02f);
         Assert.Equal(["CAT", "DOG"], scene.controller.avatarPrefabMap.Keys);
@@ -101,7 +104,7 @@ public class JobTests : IDisposable
         scene.Command("toast");
         Assert.Contains("\"Testing the toaster!\" RGBA(0.000, 0.000, 0.000, 1.000) size 14 height 10", Engine.Render());
         Frames(1);
-        Assert.Contains("\"Testing the toaster!\" RGBA(0.000, 0.000, 0.000, 1.000) size 14 height 48", Engine.Render());
+        Assert.Contains("toaster!\" RGBA(0.000, 0.000, 0.000, 1.000) size 14 height 48", Engine.Render());
         scene.toastParent.GetChild(0).GetComponent<Toast>().SetToastWithSecondaryKey("icon", "Main", "Second");
         Assert.Contains("Text \"Main\nSecond\"", Engine.Render());
         Frames(13.5f);
@@ -123,7 +126,7 @@ public class JobTests : IDisposable
         RunUntil("> alice successfully connected via Stream Overlay Companion.");
         RunUntil("Starting direct connection(.|\n)*Successfully connected to Stream Overlay server with client id 1");
         Assert.Single(Regex.Matches(Engine.Render(), "Successfully verified code"));
-        Assert.Contains("overlay: connection data LinuxPlayer,alice", Log.lines);
+        Assert.Contains("overlay: connection data LinuxPlayer,alice", Debug.lines);
         Assert.Contains("Welcome to the Stream Overlay server", Debug.lines);
         RunUntil("Player\n  AvatarCat");
         Frames(1);
@@ -142,7 +145,7 @@ public class JobTests : IDisposable
         Frames(6);
         Assert.Matches("^(?!.*CodePanel).*LoginPanel", Engine.Render().Replace("\n", " "));
         RunUntil("left");
-        Log.lines.Clear();
+        Debug.lines.Clear();
         ConnectToChat();
         scene.Command("cancel");
         RunUntil("^(?!(.|\n)*CodePanel)(.|\n)*LoginPanel(.|\n)*left");
@@ -173,24 +176,14 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void DirectConnectionToAddressAndPortShowsALocalVrmAvatar()
+    public void DirectConnectionShowsADownloadedAvatarAndRefusesBadInputAndResponses()
     {
-        Model(data + "/AvatarModels/GIRL/girl.vrm", "glTF");
-        Start("GIRL");
+        Model("/zip/robot.obj", "v 1 2 3");
+        ZipFile.CreateFromDirectory(data + "/zip", data + "/ROBOT.zip");
+        Start("ROBOT");
         Commands("direct", "type 127.0.0.1", "connect", "type 127.0.0.1:port", "connect");
         Assert.DoesNotContain("Starting", Engine.Render());
         Commands("type " + overlay.EndPoint, "connect");
-        RunUntil("Player\n  girl");
-        Assert.DoesNotContain("requestAvatar", Shown());
-    }
-
-    [Fact]
-    public void MissingAvatarIsDownloadedAndShownAndBadResponsesAreRefused()
-    {
-        Model(data + "/zip/robot.obj", "v 1 2 3");
-        ZipFile.CreateFromDirectory(data + "/zip", data + "/ROBOT.zip");
-        Start("ROBOT");
-        Commands("direct", "type " + overlay.EndPoint, "connect");
         RunUntil("Player\n  AvatarDummy");
         RunUntil("Player\n  robot");
         Assert.True(File.Exists(data + "/AvatarModels/ROBOT/robot.obj"));

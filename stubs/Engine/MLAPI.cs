@@ -1,5 +1,5 @@
-// Stand-in for MLAPI (Unity's networking library), client side, with its UNET and relay transports: TCP to the
-// given address with frames of this stand-in's own ([int length][byte kind][payload]). Only what this program calls.
+// Stand-in for MLAPI (Unity's networking library), client side, with its UNET and relay transports: TCP, with
+// frames of its own ([int length][byte kind][payload]). Only what this program calls.
 using System.Collections.Concurrent;
 using System.Net.Sockets;
 using MLAPI.Connection;
@@ -101,26 +101,27 @@ namespace MLAPI
             while (received.TryDequeue(out (byte kind, byte[] payload) frame))
             {
                 BinaryReader reader = new BinaryReader(new MemoryStream(frame.payload));
-                switch (frame.kind)
+                if (frame.kind == NetworkClient.Connect)
                 {
-                    case NetworkClient.Connect:
-                        LocalClientId = reader.ReadUInt64();
-                        OnClientConnectedCallback?.Invoke(LocalClientId);
-                        break;
-                    case NetworkClient.Spawn:
-                        Spawn(reader);
-                        break;
-                    case NetworkClient.Lost:
-                        OnClientDisconnectCallback?.Invoke(LocalClientId);
-                        break;
-                    default:
-                        CustomMessagingManager.Receive(frame.kind, reader);
-                        break;
+                    LocalClientId = reader.ReadUInt64();
+                    OnClientConnectedCallback?.Invoke(LocalClientId);
+                }
+                else if (frame.kind == NetworkClient.Spawn)
+                {
+                    Spawn(reader);
+                }
+                else if (frame.kind == NetworkClient.Lost)
+                {
+                    OnClientDisconnectCallback?.Invoke(LocalClientId);
+                }
+                else
+                {
+                    CustomMessagingManager.Receive(frame.kind, reader);
                 }
             }
         }
 
-        // The player prefab instantiated, its network variables set (count, then name and value each), then NetworkStart.
+        // The player prefab instantiated, its network variables set (a count, then a name and a value each), then NetworkStart.
         private void Spawn(BinaryReader reader)
         {
             List<NetworkBehaviour> behaviours = Instantiate(NetworkConfig.PlayerPrefab).components.OfType<NetworkBehaviour>().ToList();
@@ -143,7 +144,7 @@ namespace MLAPI.Messaging
 
         public static void RegisterNamedMessageHandler(string name, Action<ulong, Stream> callback) => handlers[name] = callback;
 
-        // Payload: the name, then the stream's bytes.
+        // The payload: the name, then the stream's bytes.
         public static void SendNamedMessage(string name, ulong clientId, MemoryStream stream, NetworkChannel channel)
         {
             MemoryStream payload = new MemoryStream();
@@ -175,7 +176,7 @@ namespace MLAPI.Messaging
 
 namespace MLAPI.Serialization
 {
-    public class NetworkBuffer : MemoryStream { }
+    public class NetworkBuffer : MemoryStream;
 
     public class NetworkWriter(Stream stream) : BinaryWriter(stream)
     {

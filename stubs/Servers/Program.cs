@@ -1,8 +1,7 @@
-// Stand-ins for the servers the companion talks to: Twitch chat (a small IRC server: NICK, PASS, JOIN with its
-// confirmation, PART, PRIVMSG relayed to the channel's other members, PING, QUIT) and the streamer's Stream Overlay
-// server with its relay, on one port, over the MLAPI stand-in's frames. Not the real servers.
-// Settings: chat=<address:port> overlay=<address:port> http=<URL prefix> models=<folder> avatar=<avatar type>.
-// A line typed here, "name: text", is posted to the chat's channels as that viewer.
+// Stand-ins for Twitch chat (a small IRC server: NICK, PASS, JOIN, PART, PRIVMSG, PING, QUIT) and the streamer's Stream
+// Overlay server with its relay (see README); they log through the engine stand-in's Debug. A line typed here,
+// "name: text", is posted to the chat as that viewer.
+using System.Collections.Concurrent;
 using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
@@ -10,6 +9,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using DUCK.Crypto;
 using MLAPI.Connection;
+using UnityEngine;
 
 Dictionary<string, string> settings = args.Select(arg => arg.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1]);
 ChatServer chat = new ChatServer(IPEndPoint.Parse(settings.GetValueOrDefault("chat", "127.0.0.1:6667")));
@@ -21,30 +21,10 @@ for (string line; (line = Console.ReadLine()) != null;)
     chat.Channels().ForEach(channel => chat.Post(channel, viewerText[0], viewerText[^1]));
 }
 
-public static class Log
-{
-    public static readonly List<string> lines = new List<string>();
-
-    public static void Write(string line)
-    {
-        lock (lines)
-        {
-            lines.Add(line);
-        }
-        Console.WriteLine(line);
-    }
-}
-
 public class ChatServer
 {
-    private class Member
-    {
-        public StreamWriter writer;
-        public string nick;
-        public HashSet<string> channels = new HashSet<string>();
-    }
-
-    private readonly List<Member> members = new List<Member>();
+    // Each member's writer and channel ("" before JOIN).
+    private readonly ConcurrentDictionary<StreamWriter, string> members = new ConcurrentDictionary<StreamWriter, string>();
     public readonly IPEndPoint EndPoint;
 
     // Every message posted: channel, sender, text.
@@ -55,7 +35,7 @@ public class ChatServer
         TcpListener listener = new TcpListener(endPoint);
         listener.Start();
         EndPoint = (IPEndPoint)listener.LocalEndpoint;
-        Log.Write("chat: on " + EndPoint);
+        Debug.Log("chat: on " + EndPoint);
         Task.Run(async () =>
         {
             while (true)
@@ -66,42 +46,31 @@ public class ChatServer
         });
     }
 
-    public List<string> Channels()
-    {
-        lock (members)
-        {
-            return members.SelectMany(m => m.channels).Distinct().ToList();
-        }
-    }
+    public List<string> Channels() => members.Values.Where(c => c != "").Distinct().ToList();
 
     private void Serve(TcpClient client)
     {
-        Member member = new Member { writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" } };
-        lock (members)
-        {
-            members.Add(member);
-        }
+        StreamWriter member = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+        string nick = members[member] = "";
         try
         {
             StreamReader reader = new StreamReader(client.GetStream());
             for (string line; (line = reader.ReadLine()) != null && line != "QUIT";)
             {
                 string[] words = line.Split(' ', 3);
-                string channel = words.Length > 1 ? words[1].ToLower() : "";
                 switch (words[0])
                 {
                     case "NICK":
-                        member.nick = words[1];
+                        nick = words[1];
                         break;
                     case "JOIN":
-                        member.channels.Add(channel);
-                        Send(member, member.nick, "JOIN " + channel);
+                        Send(member, nick, "JOIN " + (members[member] = words[1].ToLower()));
                         break;
                     case "PART":
-                        member.channels.Remove(channel);
+                        members[member] = "";
                         break;
                     case "PRIVMSG":
-                        Post(channel, member.nick, line.Substring(line.IndexOf(" :") + 2), member);
+                        Post(members[member], nick, line.Substring(line.IndexOf(" :") + 2), member);
                         break;
                     case "PING":
                         Send(member, "tmi", "PONG" + line.Substring(4));
@@ -112,30 +81,24 @@ public class ChatServer
         catch (IOException)
         {
         }
-        lock (members)
-        {
-            members.Remove(member);
-        }
+        members.TryRemove(member, out _);
         client.Close();
-        Log.Write("chat: " + member.nick + " left");
+        Debug.Log("chat: " + nick + " left");
     }
 
     // Posts to the channel's members but the sender.
-    public void Post(string channel, string sender, string text, object from = null)
+    public void Post(string channel, string sender, string text, StreamWriter from = null)
     {
-        Log.Write("chat: " + channel + " <" + sender + "> " + text);
-        lock (members)
-        {
-            members.Where(m => m != from && m.channels.Contains(channel)).ToList().ForEach(m => Send(m, sender, "PRIVMSG " + channel + " :" + text));
-        }
+        Debug.Log("chat: " + channel + " <" + sender + "> " + text);
+        members.Where(m => m.Key != from && m.Value == channel).ToList().ForEach(m => Send(m.Key, sender, "PRIVMSG " + channel + " :" + text));
         Posted?.Invoke(channel, sender, text);
     }
 
-    private static void Send(Member member, string sender, string message)
+    private static void Send(StreamWriter member, string sender, string message)
     {
         lock (member)
         {
-            member.writer.WriteLine(":" + sender + "!" + sender + "@" + sender + " " + message);
+            member.WriteLine(":" + sender + "!" + sender + "@" + sender + " " + message);
         }
     }
 }
@@ -146,8 +109,8 @@ public class ChatServer
 public class OverlayServer
 {
     private const string Confirmation = " successfully connected via Stream Overlay Companion.";
-    private readonly List<NetworkClient> clients = new List<NetworkClient>();
-    private readonly Dictionary<string, string> codes = new Dictionary<string, string>();
+    private readonly ConcurrentDictionary<NetworkClient, bool> clients = new ConcurrentDictionary<NetworkClient, bool>();
+    private readonly ConcurrentDictionary<string, string> codes = new ConcurrentDictionary<string, string>();
     private readonly HttpListener http = new HttpListener();
     private readonly TcpListener listener;
     public readonly IPEndPoint EndPoint;
@@ -158,22 +121,19 @@ public class OverlayServer
         listener = new TcpListener(endPoint);
         listener.Start();
         EndPoint = (IPEndPoint)listener.LocalEndpoint;
-        Log.Write("overlay: on " + EndPoint + ", models at " + httpPrefix);
+        Debug.Log("overlay: on " + EndPoint + ", models at " + httpPrefix);
         Task.Run(async () =>
         {
             while (true)
             {
                 NetworkClient client = new NetworkClient(await listener.AcceptTcpClientAsync());
-                lock (clients)
-                {
-                    clients.Add(client);
-                }
+                clients[client] = true;
                 _ = Task.Run(() => client.Receive((kind, payload) =>
                 {
                     BinaryReader reader = new BinaryReader(new MemoryStream(payload));
                     if (kind == NetworkClient.Connect)
                     {
-                        Log.Write("overlay: connection data " + Encoding.ASCII.GetString(payload));
+                        Debug.Log("overlay: connection data " + Encoding.ASCII.GetString(payload));
                         client.Send(NetworkClient.Connect, BitConverter.GetBytes(++lastClientId));
                         client.Send(NetworkClient.Unnamed, Payload(writer => writer.Write("Welcome to the Stream Overlay server")));
                         client.Send(NetworkClient.Spawn, Payload(writer =>
@@ -187,7 +147,7 @@ public class OverlayServer
                     {
                         string type = Encoding.ASCII.GetString(reader.ReadBytes(reader.Read7BitEncodedInt()));
                         string zip = Path.Combine(models, Path.GetFileName(type) + ".zip");
-                        Log.Write("overlay: requestAvatar " + type);
+                        Debug.Log("overlay: requestAvatar " + type);
                         if (File.Exists(zip))
                         {
                             using ZipArchive archive = ZipFile.OpenRead(zip);
@@ -197,14 +157,11 @@ public class OverlayServer
                     }
                     else if (kind == NetworkClient.Raw)
                     {
-                        Log.Write("overlay: join room " + new BinaryReader(new MemoryStream(payload, 4, payload.Length - 4)).ReadString());
+                        Debug.Log("overlay: join room " + new BinaryReader(new MemoryStream(payload, 4, payload.Length - 4)).ReadString());
                     }
                     else if (kind == NetworkClient.Lost)
                     {
-                        lock (clients)
-                        {
-                            clients.Remove(client);
-                        }
+                        clients.TryRemove(client, out _);
                     }
                 }));
             }
@@ -231,26 +188,19 @@ public class OverlayServer
     {
         listener.Stop();
         http.Stop();
-        lock (clients)
-        {
-            clients.ForEach(c => c.tcp.Close());
-        }
+        clients.Keys.ToList().ForEach(c => c.tcp.Close());
     }
 
     // A viewer's 5-letter message is their code; once the companion confirms it, the address goes out encrypted with it.
     private void OnChat(ChatServer chat, string channel, string sender, string text)
     {
-        string code;
-        lock (codes)
+        if (Regex.IsMatch(text, "^[A-Z]{5}$"))
         {
-            if (Regex.IsMatch(text, "^[A-Z]{5}$"))
-            {
-                codes[sender] = text;
-            }
-            if (!text.EndsWith(Confirmation) || !codes.TryGetValue(text[..^Confirmation.Length], out code))
-            {
-                return;
-            }
+            codes[sender] = text;
+        }
+        if (!text.EndsWith(Confirmation) || !codes.TryGetValue(text[..^Confirmation.Length], out string code))
+        {
+            return;
         }
         (string iv, string cipher) = SimpleAESEncryption.Encrypt(EndPoint.ToString(), code);
         chat.Post(channel, channel.TrimStart('#'), "&" + iv + " " + cipher);
@@ -265,10 +215,7 @@ public class OverlayServer
             writer.Write7BitEncodedInt(text.Length);
             writer.Write(Encoding.ASCII.GetBytes(text));
         });
-        lock (clients)
-        {
-            clients.ForEach(c => c.Send(NetworkClient.Named, payload));
-        }
+        clients.Keys.ToList().ForEach(c => c.Send(NetworkClient.Named, payload));
     }
 
     private static byte[] Payload(Action<BinaryWriter> write)
