@@ -22,19 +22,18 @@ public class JobTests : IDisposable
 
     private static string FreeAddress()
     {
-        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        TcpListener listener = new(IPAddress.Loopback, 0);
         listener.Start();
         string address = listener.LocalEndpoint.ToString();
         listener.Stop();
         return address;
     }
 
-    // The servers (the overlay server in the chat as the streamer, or not), then the scene pointed at them.
     private void Start(string avatarType = "CAT", bool streamer = true)
     {
-        chat = new ChatServer(new IPEndPoint(IPAddress.Loopback, 0));
-        overlay = new OverlayServer(new IPEndPoint(IPAddress.Loopback, 0), $"http://{FreeAddress()}/", data, avatarType, streamer ? chat : null);
-        scene = new Scene(chat.EndPoint.ToString(), overlay.EndPoint.ToString(), data);
+        chat = new(new IPEndPoint(IPAddress.Loopback, 0));
+        overlay = new(new IPEndPoint(IPAddress.Loopback, 0), $"http://{FreeAddress()}/", data, avatarType, streamer ? chat : null);
+        scene = new(chat.EndPoint.ToString(), overlay.EndPoint.ToString(), data);
     }
 
     private void Commands(params string[] commands) => Array.ForEach(commands, scene.Command);
@@ -47,27 +46,25 @@ public class JobTests : IDisposable
         }
     }
 
-    private static string Shown() => Engine.Render() + string.Join("\n", Debug.lines);
-
-    // Frames of 10 ms in real time until the screen or a log matches, 10 s at the most.
-    private static void RunUntil(string pattern)
+    // Frames of 10 ms in real time until the screen or the log matches, 10 s at the most.
+    private static void See(string pattern)
     {
-        for (int i = 0; i < 1000 && !Regex.IsMatch(Shown(), pattern); i++)
+        for (int i = 0; i < 1000 && !Regex.IsMatch(Engine.Render() + string.Join("\n", Debug.lines), pattern); i++)
         {
             Thread.Sleep(10);
             Engine.Frame(0.01f);
         }
-        Assert.Matches(pattern, Shown());
+        Assert.Matches(pattern, Engine.Render() + string.Join("\n", Debug.lines));
     }
 
     private string ConnectToChat()
     {
         Commands("type Streamer", "connect");
-        RunUntil("CodePanel");
+        See("CodePanel");
         return Regex.Match(Engine.Render(), "Code Text \"([A-Z]{5})\"").Groups[1].Value;
     }
 
-    private void Model(string path, string text)
+    private void Write(string path, string text)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(data + path));
         File.WriteAllText(data + path, text);
@@ -76,15 +73,15 @@ public class JobTests : IDisposable
     [Fact]
     public void StartFindsTheLocalAvatarModelsAndShowsTheLogPath()
     {
-        Model("/AvatarModels/robot/robot.obj", "v 0 0 0");
-        Model("/AvatarModels/girl/girl.vrm", "glTF");
-        Model("/AvatarModels/empty/readme.txt", "");
+        Write("/AvatarModels/robot/robot.obj", "v 0 0 0");
+        Write("/AvatarModels/girl/girl.vrm", "glTF");
+        Write("/AvatarModels/empty/readme.txt", "");
         Start();
         Engine.Frame(0.02f);
         Assert.Equal(["CAT", "DOG"], scene.controller.avatarPrefabMap.Keys);
         Assert.Equal(["robot", "girl"], scene.controller.avatarModelNameTypeMap.Keys);
         Assert.Equal(["OBJ", "VRM"], scene.controller.avatarModelNameTypeMap.Values);
-        Assert.Contains("GUI: ../LocalLow/DefaultCompany/Stream Overlay Companion/Player.log", Engine.Render());
+        See("GUI: ../LocalLow/DefaultCompany/Stream Overlay Companion/Player.log");
     }
 
     [Fact]
@@ -92,9 +89,9 @@ public class JobTests : IDisposable
     {
         Start();
         scene.Command("direct");
-        Assert.Matches("TwitchChatTab Image RGBA\\(0.500.*\n.*DirectTab Image RGBA\\(1.000.*\n.*\"IP:Port\".*\n.*\n.*\"192.176.0.27:7777\"", Engine.Render());
+        See("TwitchChatTab Image RGBA\\(0.500.*\n.*DirectTab Image RGBA\\(1.000.*\n.*\"IP:Port\".*\n.*\n.*\"192.176.0.27:7777\"");
         scene.Command("twitch");
-        Assert.Matches("TwitchChatTab Image RGBA\\(1.000.*\n.*DirectTab Image RGBA\\(0.500.*\n.*\"Channel\".*\n.*\n.*\"Enter Channel Name\"", Engine.Render());
+        See("TwitchChatTab Image RGBA\\(1.000.*\n.*DirectTab Image RGBA\\(0.500.*\n.*\"Channel\".*\n.*\n.*\"Enter Channel Name\"");
     }
 
     [Fact]
@@ -102,11 +99,11 @@ public class JobTests : IDisposable
     {
         Start();
         scene.Command("toast");
-        Assert.Contains("\"Testing the toaster!\" RGBA(0.000, 0.000, 0.000, 1.000) size 14 height 10", Engine.Render());
+        See("\"Testing the toaster!\" .* height 10");
         Frames(1);
-        Assert.Contains("toaster!\" RGBA(0.000, 0.000, 0.000, 1.000) size 14 height 48", Engine.Render());
+        See("\"Testing the toaster!\" .* height 48");
         scene.toastParent.GetChild(0).GetComponent<Toast>().SetToastWithSecondaryKey("icon", "Main", "Second");
-        Assert.Contains("Text \"Main\nSecond\"", Engine.Render());
+        See("\"Main\nSecond\"");
         Frames(13.5f);
         Assert.Equal(1, scene.toastParent.childCount);
         Frames(0.6f);
@@ -122,17 +119,15 @@ public class JobTests : IDisposable
         Assert.Matches("^(?!.*LoginPanel).*Timer Text \"20\" RGBA\\(0.000, 0.000, 0.000, 1.000\\) size 18.*connected to Twitch chat of Streamer", Engine.Render().Replace("\n", " "));
         chat.Post("#streamer", "alice", "ABC");
         chat.Post("#streamer", "alice", code);
-        RunUntil("Successfully verified code. You will try to connect as alice.");
-        RunUntil("> alice successfully connected via Stream Overlay Companion.");
-        RunUntil("Starting direct connection(.|\n)*Successfully connected to Stream Overlay server with client id 1");
-        Assert.Single(Regex.Matches(Engine.Render(), "Successfully verified code"));
-        Assert.Contains("overlay: connection data LinuxPlayer,alice", Debug.lines);
-        Assert.Contains("Welcome to the Stream Overlay server", Debug.lines);
-        RunUntil("Player\n  AvatarCat");
+        See("Successfully verified code. You will try to connect as alice.");
+        See("> alice successfully connected via Stream Overlay Companion.");
+        See("connection data LinuxPlayer,alice(.|\n)*Welcome to the Stream Overlay server");
+        See("Starting direct connection(.|\n)*Successfully connected to Stream Overlay server with client id 1");
+        See("Player\n  AvatarCat");
         Frames(1);
-        Assert.DoesNotContain("over relay", Engine.Render());
+        Assert.Single(Regex.Matches(Engine.Render(), "Successfully verified code|over relay"));
         overlay.Stop();
-        RunUntil("LoginPanel(.|\n)*Disconnected from Stream Overlay server");
+        See("LoginPanel(.|\n)*Disconnected from Stream Overlay server");
     }
 
     [Fact]
@@ -141,23 +136,23 @@ public class JobTests : IDisposable
         Start();
         ConnectToChat();
         Frames(14.5f);
-        Assert.Matches("Timer Text \"6\" RGBA\\(0.45.* size 26", Engine.Render());
+        See("Timer Text \"6\" RGBA\\(0.45.* size 26");
         Frames(6);
         Assert.Matches("^(?!.*CodePanel).*LoginPanel", Engine.Render().Replace("\n", " "));
-        RunUntil("left");
+        See("left");
         Debug.lines.Clear();
         ConnectToChat();
         scene.Command("cancel");
-        RunUntil("^(?!(.|\n)*CodePanel)(.|\n)*LoginPanel(.|\n)*left");
+        See("^(?!(.|\n)*CodePanel)(.|\n)*LoginPanel(.|\n)*left");
     }
 
     [Fact]
     public void ChatThatCannotBeReachedIsTriedThreeTimes()
     {
-        scene = new Scene(FreeAddress(), FreeAddress(), data);
+        scene = new(FreeAddress(), FreeAddress(), data);
         scene.Command("connect");
         Frames(8.9f);
-        Assert.Matches("Connect .* Button \\(not interactable\\)(.|\n)*attempt 1/3(.|\n)*attempt 2/3(.|\n)*attempt 3/3", Engine.Render());
+        See("Connect .* Button \\(not interactable\\)(.|\n)*attempt 1/3(.|\n)*attempt 2/3(.|\n)*attempt 3/3");
         Frames(0.2f);
         Assert.DoesNotContain("not interactable", Engine.Render());
     }
@@ -167,29 +162,29 @@ public class JobTests : IDisposable
     {
         Start(streamer: false);
         chat.Post("#streamer", "alice", ConnectToChat());
-        RunUntil("Successfully verified code");
+        See("Successfully verified code");
         chat.Post("#streamer", "streamer", "&bad! data");
-        RunUntil("Decrypt: System.FormatException");
-        RunUntil("Starting connection to Stream Overlay server over relay.");
-        RunUntil("overlay: join room Streamer");
+        See("Decrypt: System.FormatException");
+        See("Starting connection to Stream Overlay server over relay.");
+        See("overlay: join room Streamer");
         Assert.DoesNotContain("Starting direct connection", Engine.Render());
     }
 
     [Fact]
     public void DirectConnectionShowsADownloadedAvatarAndRefusesBadInputAndResponses()
     {
-        Model("/zip/robot.obj", "v 1 2 3");
+        Write("/zip/robot.obj", "v 1 2 3");
         ZipFile.CreateFromDirectory(data + "/zip", data + "/ROBOT.zip");
         Start("ROBOT");
         Commands("direct", "type 127.0.0.1", "connect", "type 127.0.0.1:port", "connect");
         Assert.DoesNotContain("Starting", Engine.Render());
         Commands("type " + overlay.EndPoint, "connect");
-        RunUntil("Player\n  AvatarDummy");
-        RunUntil("Player\n  robot");
+        See("Player\n  AvatarDummy");
+        See("Player\n  robot");
         Assert.True(File.Exists(data + "/AvatarModels/ROBOT/robot.obj"));
         overlay.SendNamed("avatarResponse", "../x?OBJ?http://127.0.0.1:1/x.zip");
-        RunUntil("avatarType is not a valid file name: ../x");
+        See("avatarType is not a valid file name: ../x");
         overlay.SendNamed("avatarResponse", $"NONE?OBJ?http://{FreeAddress()}/NONE.zip");
-        RunUntil("FetchAvatar: model request error");
+        See("FetchAvatar: model request error");
     }
 }

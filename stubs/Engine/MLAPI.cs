@@ -30,7 +30,7 @@ namespace MLAPI.Connection
         {
             try
             {
-                BinaryReader reader = new BinaryReader(tcp.GetStream());
+                BinaryReader reader = new(tcp.GetStream());
                 while (true)
                 {
                     int length = reader.ReadInt32();
@@ -70,7 +70,7 @@ namespace MLAPI
     public class NetworkManager : MonoBehaviour
     {
         public static NetworkManager Singleton;
-        public NetworkConfig NetworkConfig = new NetworkConfig();
+        public NetworkConfig NetworkConfig = new();
         public event Action<ulong> OnClientConnectedCallback, OnClientDisconnectCallback;
         public ulong ServerClientId => 0;
         public ulong LocalClientId;
@@ -100,7 +100,7 @@ namespace MLAPI
         {
             while (received.TryDequeue(out (byte kind, byte[] payload) frame))
             {
-                BinaryReader reader = new BinaryReader(new MemoryStream(frame.payload));
+                BinaryReader reader = new(new MemoryStream(frame.payload));
                 if (frame.kind == NetworkClient.Connect)
                 {
                     LocalClientId = reader.ReadUInt64();
@@ -140,14 +140,13 @@ namespace MLAPI.Messaging
     public static class CustomMessagingManager
     {
         public static event Action<ulong, Stream> OnUnnamedMessage;
-        private static readonly Dictionary<string, Action<ulong, Stream>> handlers = new Dictionary<string, Action<ulong, Stream>>();
+        private static readonly Dictionary<string, Action<ulong, Stream>> handlers = new();
 
         public static void RegisterNamedMessageHandler(string name, Action<ulong, Stream> callback) => handlers[name] = callback;
 
-        // The payload: the name, then the stream's bytes.
         public static void SendNamedMessage(string name, ulong clientId, MemoryStream stream, NetworkChannel channel)
         {
-            MemoryStream payload = new MemoryStream();
+            MemoryStream payload = new();
             new BinaryWriter(payload).Write(name);
             payload.Write(stream.ToArray());
             NetworkManager.Singleton.GetComponent<UNetTransport>().client.Send(NetworkClient.Named, payload.ToArray());
@@ -217,7 +216,6 @@ namespace MLAPI.Transports.UNET
         public void Send(ulong clientId, ArraySegment<byte> data, NetworkChannel channel) => client.Send(NetworkClient.Raw, data.ToArray());
     }
 
-    // The relay: its address and port are settings.
     public static class RelayTransport
     {
         public static bool Enabled;

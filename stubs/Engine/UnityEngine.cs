@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine (UnityEngine): objects, the scripts' lifecycle, coroutines, frames run by a
-// call (Engine.Frame) and a plain text renderer (Engine.Render). Only what this program calls.
+// Stand-in for the Unity engine (UnityEngine): objects, the scripts' lifecycle, coroutines, frames run by a call
+// (Engine.Frame) and a plain text renderer (Engine.Render). Only what this program calls.
 using System.Collections;
 using System.Reflection;
 using System.Text;
@@ -11,17 +11,10 @@ public class Object
 {
     public string name;
 
+    // As Unity's serializer, the copy takes the fields of plain values and object references (a prefab holds no other state).
     public static GameObject Instantiate(GameObject original, Transform parent = null)
     {
-        GameObject copy = Clone(original, parent);
-        Engine.Wake(copy);
-        return copy;
-    }
-
-    // As Unity's serializer: the fields of plain values and object references (a prefab holds no other state).
-    private static GameObject Clone(GameObject original, Transform parent)
-    {
-        GameObject copy = new GameObject(original.name, parent) { activeSelf = original.activeSelf };
+        GameObject copy = new(original.name, parent) { activeSelf = original.activeSelf };
         foreach (Component component in original.components.Skip(1))
         {
             Component added = copy.Add(component.GetType());
@@ -33,7 +26,8 @@ public class Object
                 }
             }
         }
-        original.transform.children.ForEach(child => Clone(child.gameObject, copy.transform));
+        original.transform.children.ForEach(child => Instantiate(child.gameObject, copy.transform));
+        Engine.Wake(copy);
         return copy;
     }
 
@@ -48,8 +42,8 @@ public class Object
 
 public class GameObject : Object
 {
-    internal static readonly List<GameObject> all = new List<GameObject>();
-    internal readonly List<Component> components = new List<Component>();
+    internal static readonly List<GameObject> all = new();
+    internal readonly List<Component> components = new();
     public bool activeSelf { get; internal set; } = true;
     public Transform transform { get; }
     public bool activeInHierarchy => activeSelf && (transform.parent?.gameObject.activeInHierarchy ?? true);
@@ -77,8 +71,6 @@ public class GameObject : Object
         return component;
     }
 
-    public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
-
     public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
 
     public void SetActive(bool value)
@@ -98,7 +90,7 @@ public class Component : Object
 
 public class Transform : Component
 {
-    internal readonly List<Transform> children = new List<Transform>();
+    internal readonly List<Transform> children = new();
     public Transform parent { get; private set; }
     public int childCount => children.Count;
     public Transform GetChild(int index) => children[index];
@@ -115,7 +107,7 @@ public class MonoBehaviour : Component
 {
     public bool enabled = true;
     internal bool awoken, started;
-    internal readonly List<Coroutine> coroutines = new List<Coroutine>();
+    internal readonly List<Coroutine> coroutines = new();
 
     public Coroutine StartCoroutine(IEnumerator routine)
     {
@@ -143,7 +135,7 @@ public sealed class Coroutine
         done = !routine.MoveNext();
         float until = Time.time + ((routine.Current as WaitForSeconds)?.seconds ?? 0);
         AsyncOperation operation = routine.Current as AsyncOperation;
-        waiting = () => Time.time < until || operation?.isDone == false;
+        waiting = () => Time.time < until || operation?.task.IsCompleted == false;
     }
 }
 
@@ -155,7 +147,6 @@ public class WaitForSeconds(float seconds)
 public class AsyncOperation
 {
     internal Task task;
-    public bool isDone => task.IsCompleted;
 }
 
 public static class Time
@@ -166,7 +157,7 @@ public static class Time
 
 public static class Debug
 {
-    public static readonly List<string> lines = new List<string>();
+    public static readonly List<string> lines = new();
 
     public static void Log(object message)
     {
@@ -185,7 +176,7 @@ public enum RuntimePlatform { LinuxPlayer }
 public static class Application
 {
     public static string companyName = "DefaultCompany", productName = "", persistentDataPath = "";
-    public static RuntimePlatform platform = RuntimePlatform.LinuxPlayer;
+    public static RuntimePlatform platform;
 }
 
 public record struct Color(float r, float g, float b, float a = 1)
@@ -218,7 +209,7 @@ public static class GUILayout
     public static void Label(string text) => Engine.labels.Add(text);
 }
 
-public class Sprite : Object { }
+public class Sprite : Object;
 
 // No assets ship with this stand-in: nothing is found.
 public static class Resources
@@ -232,7 +223,7 @@ public static class JsonUtility
     public static T FromJson<T>(string json) => JsonSerializer.Deserialize<T>(json, new JsonSerializerOptions { IncludeFields = true });
 }
 
-public class SerializeField : Attribute { }
+public class SerializeField : Attribute;
 
 public class ContextMenu(string itemName) : Attribute
 {
@@ -242,7 +233,7 @@ public class ContextMenu(string itemName) : Attribute
 // The player loop and the renderer: the stand-in's own, called by the start and the tests.
 public static class Engine
 {
-    internal static readonly List<string> labels = new List<string>();
+    internal static readonly List<string> labels = new();
 
     public static void Reset()
     {
@@ -256,11 +247,7 @@ public static class Engine
     {
         if (gameObject.activeInHierarchy)
         {
-            gameObject.components.OfType<MonoBehaviour>().Where(b => !b.awoken).ToList().ForEach(b =>
-            {
-                b.awoken = true;
-                Call(b, "Awake");
-            });
+            Call(gameObject.components.OfType<MonoBehaviour>().Where(b => !b.awoken).ToList(), "Awake", b => b.awoken = true);
             gameObject.transform.children.ToList().ForEach(child => Wake(child.gameObject));
         }
     }
@@ -268,13 +255,19 @@ public static class Engine
     internal static void Remove(GameObject gameObject)
     {
         GameObject.all.Remove(gameObject);
-        gameObject.components.OfType<MonoBehaviour>().Where(b => b.awoken).ToList().ForEach(b => Call(b, "OnDestroy"));
+        Call(gameObject.components.OfType<MonoBehaviour>().Where(b => b.awoken).ToList(), "OnDestroy");
         gameObject.transform.children.ForEach(child => Remove(child.gameObject));
     }
 
     // An exception in a script is logged and the frame goes on.
-    private static void Call(MonoBehaviour behaviour, string method) => Run(() => behaviour.GetType()
-        .GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(behaviour, null));
+    private static void Call(List<MonoBehaviour> behaviours, string method, Action<MonoBehaviour> before = null)
+    {
+        foreach (MonoBehaviour behaviour in behaviours)
+        {
+            before?.Invoke(behaviour);
+            Run(() => behaviour.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(behaviour, null));
+        }
+    }
 
     private static void Run(Action action)
     {
@@ -293,19 +286,15 @@ public static class Engine
         Time.deltaTime = deltaTime;
         Time.time += deltaTime;
         Time.frameCount++;
-        Live().Where(b => !b.started).ToList().ForEach(b =>
-        {
-            b.started = true;
-            Call(b, "Start");
-        });
-        Live().ForEach(b => Call(b, "Update"));
+        Call(Live().Where(b => !b.started).ToList(), "Start", b => b.started = true);
+        Call(Live(), "Update");
         foreach (MonoBehaviour behaviour in Live())
         {
             behaviour.coroutines.Where(c => c.frame != Time.frameCount && !c.waiting()).ToList().ForEach(c => Run(c.Step));
             behaviour.coroutines.RemoveAll(c => c.done);
         }
         labels.Clear();
-        Live().ForEach(b => Call(b, "OnGUI"));
+        Call(Live(), "OnGUI");
     }
 
     internal static List<MonoBehaviour> Live()
@@ -316,7 +305,7 @@ public static class Engine
     // The active objects as text: names, what their components show, and the last OnGUI labels.
     public static string Render()
     {
-        StringBuilder text = new StringBuilder();
+        StringBuilder text = new();
         GameObject.all.Where(g => g.transform.parent == null).ToList().ForEach(g => Render(g, text, 0));
         labels.ForEach(label => text.AppendLine("GUI: " + label));
         return text.ToString();

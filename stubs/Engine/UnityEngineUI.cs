@@ -68,7 +68,7 @@ namespace UnityEngine.Networking
     {
         public enum Result { InProgress, Success, ConnectionError }
 
-        private static readonly HttpClient http = new HttpClient();
+        private static readonly HttpClient http = new();
         public DownloadHandlerBuffer downloadHandler;
         public Result result;
         public string error;

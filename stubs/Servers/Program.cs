@@ -12,27 +12,28 @@ using MLAPI.Connection;
 using UnityEngine;
 
 Dictionary<string, string> settings = args.Select(arg => arg.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1]);
-ChatServer chat = new ChatServer(IPEndPoint.Parse(settings.GetValueOrDefault("chat", "127.0.0.1:6667")));
+ChatServer chat = new(IPEndPoint.Parse(settings.GetValueOrDefault("chat", "127.0.0.1:6667")));
 new OverlayServer(IPEndPoint.Parse(settings.GetValueOrDefault("overlay", "127.0.0.1:7777")), settings.GetValueOrDefault("http", "http://127.0.0.1:8080/"),
     settings.GetValueOrDefault("models", "models"), settings.GetValueOrDefault("avatar", "CAT"), chat);
 for (string line; (line = Console.ReadLine()) != null;)
 {
     string[] viewerText = line.Split(": ", 2);
-    chat.Channels().ForEach(channel => chat.Post(channel, viewerText[0], viewerText[^1]));
+    chat.Post(chat.channel, viewerText[0], viewerText[^1]);
 }
 
 public class ChatServer
 {
-    // Each member's writer and channel ("" before JOIN).
-    private readonly ConcurrentDictionary<StreamWriter, string> members = new ConcurrentDictionary<StreamWriter, string>();
+    // Each member's writer and channel.
+    private readonly ConcurrentDictionary<StreamWriter, string> members = new();
     public readonly IPEndPoint EndPoint;
+    public string channel;
 
     // Every message posted: channel, sender, text.
     public event Action<string, string, string> Posted;
 
     public ChatServer(IPEndPoint endPoint)
     {
-        TcpListener listener = new TcpListener(endPoint);
+        TcpListener listener = new(endPoint);
         listener.Start();
         EndPoint = (IPEndPoint)listener.LocalEndpoint;
         Debug.Log("chat: on " + EndPoint);
@@ -46,15 +47,13 @@ public class ChatServer
         });
     }
 
-    public List<string> Channels() => members.Values.Where(c => c != "").Distinct().ToList();
-
     private void Serve(TcpClient client)
     {
-        StreamWriter member = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+        StreamWriter member = new(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
         string nick = members[member] = "";
         try
         {
-            StreamReader reader = new StreamReader(client.GetStream());
+            StreamReader reader = new(client.GetStream());
             for (string line; (line = reader.ReadLine()) != null && line != "QUIT";)
             {
                 string[] words = line.Split(' ', 3);
@@ -64,16 +63,16 @@ public class ChatServer
                         nick = words[1];
                         break;
                     case "JOIN":
-                        Send(member, nick, "JOIN " + (members[member] = words[1].ToLower()));
+                        Send(member, nick, "JOIN " + (members[member] = channel = words[1].ToLower()));
                         break;
                     case "PART":
                         members[member] = "";
                         break;
                     case "PRIVMSG":
-                        Post(members[member], nick, line.Substring(line.IndexOf(" :") + 2), member);
+                        Post(members[member], nick, words[2].Substring(1), member);
                         break;
                     case "PING":
-                        Send(member, "tmi", "PONG" + line.Substring(4));
+                        Send(member, "tmi", line.Replace("PING", "PONG"));
                         break;
                 }
             }
@@ -86,7 +85,7 @@ public class ChatServer
         Debug.Log("chat: " + nick + " left");
     }
 
-    // Posts to the channel's members but the sender.
+    // To the channel's members but the sender.
     public void Post(string channel, string sender, string text, StreamWriter from = null)
     {
         Debug.Log("chat: " + channel + " <" + sender + "> " + text);
@@ -103,22 +102,21 @@ public class ChatServer
     }
 }
 
-// Sends the client id, a welcome text and a player with its avatar type; answers requestAvatar where its models
-// folder, served over HTTP, holds <type>.zip; logs the relay's join-room message; and, in the chat as the streamer,
-// sends its address to a viewer whose code the companion confirmed, encrypted with that code.
+// Sends a viewer the client id, a welcome text and a player with its avatar type; answers requestAvatar where its
+// models folder, served over HTTP, holds <type>.zip; logs the relay's join-room message; and, in the chat as the
+// streamer, sends its address to a viewer whose code the companion confirmed, encrypted with that code.
 public class OverlayServer
 {
-    private const string Confirmation = " successfully connected via Stream Overlay Companion.";
-    private readonly ConcurrentDictionary<NetworkClient, bool> clients = new ConcurrentDictionary<NetworkClient, bool>();
-    private readonly ConcurrentDictionary<string, string> codes = new ConcurrentDictionary<string, string>();
-    private readonly HttpListener http = new HttpListener();
+    private readonly ConcurrentDictionary<NetworkClient, bool> clients = new();
+    private readonly ConcurrentDictionary<string, string> codes = new();
+    private readonly HttpListener http = new();
     private readonly TcpListener listener;
     public readonly IPEndPoint EndPoint;
     private ulong lastClientId;
 
     public OverlayServer(IPEndPoint endPoint, string httpPrefix, string models, string avatarType, ChatServer chat)
     {
-        listener = new TcpListener(endPoint);
+        listener = new(endPoint);
         listener.Start();
         EndPoint = (IPEndPoint)listener.LocalEndpoint;
         Debug.Log("overlay: on " + EndPoint + ", models at " + httpPrefix);
@@ -126,11 +124,11 @@ public class OverlayServer
         {
             while (true)
             {
-                NetworkClient client = new NetworkClient(await listener.AcceptTcpClientAsync());
+                NetworkClient client = new(await listener.AcceptTcpClientAsync());
                 clients[client] = true;
                 _ = Task.Run(() => client.Receive((kind, payload) =>
                 {
-                    BinaryReader reader = new BinaryReader(new MemoryStream(payload));
+                    BinaryReader reader = new(new MemoryStream(payload));
                     if (kind == NetworkClient.Connect)
                     {
                         Debug.Log("overlay: connection data " + Encoding.ASCII.GetString(payload));
@@ -151,13 +149,13 @@ public class OverlayServer
                         if (File.Exists(zip))
                         {
                             using ZipArchive archive = ZipFile.OpenRead(zip);
-                            bool vrm = archive.Entries.Any(e => e.Name.EndsWith(".vrm"));
-                            SendNamed("avatarResponse", type + (vrm ? "?VRM?" : "?OBJ?") + httpPrefix + Path.GetFileName(zip));
+                            SendNamed("avatarResponse", type + (archive.Entries.Any(e => e.Name.EndsWith(".vrm")) ? "?VRM?" : "?OBJ?") + httpPrefix + type + ".zip");
                         }
                     }
                     else if (kind == NetworkClient.Raw)
                     {
-                        Debug.Log("overlay: join room " + new BinaryReader(new MemoryStream(payload, 4, payload.Length - 4)).ReadString());
+                        reader.ReadInt32();
+                        Debug.Log("overlay: join room " + reader.ReadString());
                     }
                     else if (kind == NetworkClient.Lost)
                     {
@@ -191,22 +189,21 @@ public class OverlayServer
         clients.Keys.ToList().ForEach(c => c.tcp.Close());
     }
 
-    // A viewer's 5-letter message is their code; once the companion confirms it, the address goes out encrypted with it.
     private void OnChat(ChatServer chat, string channel, string sender, string text)
     {
         if (Regex.IsMatch(text, "^[A-Z]{5}$"))
         {
             codes[sender] = text;
         }
-        if (!text.EndsWith(Confirmation) || !codes.TryGetValue(text[..^Confirmation.Length], out string code))
+        string viewer = text.Replace(" successfully connected via Stream Overlay Companion.", "");
+        if (viewer != text && codes.TryGetValue(viewer, out string code))
         {
-            return;
+            (string iv, string cipher) = SimpleAESEncryption.Encrypt(EndPoint.ToString(), code);
+            chat.Post(channel, channel.TrimStart('#'), "&" + iv + " " + cipher);
         }
-        (string iv, string cipher) = SimpleAESEncryption.Encrypt(EndPoint.ToString(), code);
-        chat.Post(channel, channel.TrimStart('#'), "&" + iv + " " + cipher);
     }
 
-    // A named message to every viewer: its text as a byte array.
+    // To every viewer, its text as a byte array.
     public void SendNamed(string name, string text)
     {
         byte[] payload = Payload(writer =>
@@ -220,8 +217,8 @@ public class OverlayServer
 
     private static byte[] Payload(Action<BinaryWriter> write)
     {
-        MemoryStream payload = new MemoryStream();
-        write(new BinaryWriter(payload));
+        MemoryStream payload = new();
+        write(new(payload));
         return payload.ToArray();
     }
 }
