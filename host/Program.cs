@@ -45,7 +45,6 @@ public class Scene
     public InputField channelIpInput;
     public Transform toastParent;
 
-    // chatServer and relay: "address:port"; dataFolder: Unity's persistentDataPath.
     public Scene(string chatServer, string relay, string dataFolder)
     {
         Engine.Reset();
@@ -54,10 +53,8 @@ public class Scene
         RelayTransport.RelayAddress = relay.Split(':')[0];
         RelayTransport.RelayPort = int.Parse(relay.Split(':')[1]);
 
-        // The prefabs, under an inactive root as assets are.
-        GameObject prefabs = Child("Prefabs", null);
+        GameObject prefabs = Child("Prefabs", null), toastPrefab = Child("Toast", prefabs, typeof(Toast));
         prefabs.SetActive(false);
-        GameObject toastPrefab = Child("Toast", prefabs, typeof(Toast));
         Child("Icon", toastPrefab, typeof(Image), typeof(LayoutElement)).GetComponent<LayoutElement>().preferredHeight = 48;
         Child("Text", Child("Body", toastPrefab), typeof(Text), typeof(LayoutElement));
         GameObject nameContainerPrefab = Child("NameContainer", prefabs), avatarDummyPrefab = Child("AvatarDummy", prefabs);
@@ -106,7 +103,7 @@ public class Scene
             case "toast": controller.TestToast(); break;
             case "dismiss": if (toastParent.childCount > 0) toastParent.GetChild(0).GetComponent<IPointerDownHandler>().OnPointerDown(new PointerEventData()); break;
             case "show": Console.Write(Engine.Render()); break;
-            default: Console.WriteLine("commands: twitch, direct, type <text>, connect, cancel, toast, dismiss, show, quit"); break;
+            default: Console.WriteLine("twitch, direct, type <text>, connect, cancel, toast, dismiss, show, quit"); break;
         }
     }
 

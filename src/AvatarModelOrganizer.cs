@@ -22,7 +22,6 @@ public class AvatarModelOrganizer : MonoBehaviour
         onLoaded(Directory.Exists(basePath) ? Directory.GetDirectories(basePath).Where(HasModel).ToList() : new List<string>(), modelType);
     }
 
-    // The model if it is loaded already; else null, and it is loaded and handed to onLoaded.
     public GameObject GetModel(string folder, Action<string, GameObject> onLoaded)
     {
         GameObject model;

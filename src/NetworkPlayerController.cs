@@ -9,7 +9,6 @@ public class NetworkPlayerController : MonoBehaviour
         controller = FindObjectOfType<StreamOverlayCompanionController>();
     }
 
-    // Shows a built-in avatar, a local model (the dummy while it loads) or the dummy while an unknown one is requested.
     public void SetAvatar(string avatarType)
     {
         for (int i = transform.childCount - 1; i >= 0; i--)

@@ -57,7 +57,6 @@ public class TwitchChat : MonoBehaviour
         }
     }
 
-    // ":sender!user@host COMMAND #channel :text"
     private void Update()
     {
         while (lines.TryDequeue(out string line))

@@ -11,7 +11,6 @@ using UnityEngine;
 
 namespace MLAPI.Connection
 {
-    // One connection and its frames; the server stand-in uses it too.
     public class NetworkClient(TcpClient tcp)
     {
         public const byte Connect = 0, Named = 1, Unnamed = 2, Spawn = 3, Raw = 4, Lost = 255;
@@ -25,7 +24,6 @@ namespace MLAPI.Connection
             }
         }
 
-        // Hands on each frame until the connection ends, then Lost.
         public void Receive(Action<byte, byte[]> onFrame)
         {
             try
@@ -37,11 +35,10 @@ namespace MLAPI.Connection
                     onFrame(reader.ReadByte(), reader.ReadBytes(length));
                 }
             }
-            catch (Exception e)
+            catch (Exception)
             {
-                Debug.Log("Connection ended: " + e.Message);
+                onFrame(Lost, []);
             }
-            onFrame(Lost, []);
         }
     }
 }
@@ -95,7 +92,6 @@ namespace MLAPI
             });
         }
 
-        // The reader queues; the frames are handed on here, on the main thread.
         private void Update()
         {
             while (received.TryDequeue(out (byte kind, byte[] payload) frame))
@@ -121,7 +117,6 @@ namespace MLAPI
             }
         }
 
-        // The player prefab instantiated, its network variables set (a count, then a name and a value each), then NetworkStart.
         private void Spawn(BinaryReader reader)
         {
             List<NetworkBehaviour> behaviours = Instantiate(NetworkConfig.PlayerPrefab).components.OfType<NetworkBehaviour>().ToList();

@@ -105,7 +105,6 @@ public class Transform : Component
 
 public class MonoBehaviour : Component
 {
-    public bool enabled = true;
     internal bool awoken, started;
     internal readonly List<Coroutine> coroutines = new();
 
@@ -181,15 +180,15 @@ public static class Application
 
 public record struct Color(float r, float g, float b, float a = 1)
 {
-    public static Color black => new Color(0, 0, 0);
-    public static Color white => new Color(1, 1, 1);
-    public static Color gray => new Color(.5f, .5f, .5f);
-    public static Color red => new Color(1, 0, 0);
+    public static Color black => new(0, 0, 0);
+    public static Color white => new(1, 1, 1);
+    public static Color gray => new(.5f, .5f, .5f);
+    public static Color red => new(1, 0, 0);
 
     public static Color Lerp(Color a, Color b, float t)
     {
         t = Math.Clamp(t, 0, 1);
-        return new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
+        return new(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
     }
 
     public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
@@ -299,10 +298,9 @@ public static class Engine
 
     internal static List<MonoBehaviour> Live()
     {
-        return GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<MonoBehaviour>().Where(b => b.enabled).ToList();
+        return GameObject.all.Where(g => g.activeInHierarchy).SelectMany(g => g.components).OfType<MonoBehaviour>().ToList();
     }
 
-    // The active objects as text: names, what their components show, and the last OnGUI labels.
     public static string Render()
     {
         StringBuilder text = new();

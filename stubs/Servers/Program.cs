@@ -23,12 +23,10 @@ for (string line; (line = Console.ReadLine()) != null;)
 
 public class ChatServer
 {
-    // Each member's writer and channel.
     private readonly ConcurrentDictionary<StreamWriter, string> members = new();
     public readonly IPEndPoint EndPoint;
     public string channel;
 
-    // Every message posted: channel, sender, text.
     public event Action<string, string, string> Posted;
 
     public ChatServer(IPEndPoint endPoint)
@@ -36,7 +34,6 @@ public class ChatServer
         TcpListener listener = new(endPoint);
         listener.Start();
         EndPoint = (IPEndPoint)listener.LocalEndpoint;
-        Debug.Log("chat: on " + EndPoint);
         Task.Run(async () =>
         {
             while (true)
@@ -85,7 +82,6 @@ public class ChatServer
         Debug.Log("chat: " + nick + " left");
     }
 
-    // To the channel's members but the sender.
     public void Post(string channel, string sender, string text, StreamWriter from = null)
     {
         Debug.Log("chat: " + channel + " <" + sender + "> " + text);
@@ -112,56 +108,22 @@ public class OverlayServer
     private readonly HttpListener http = new();
     private readonly TcpListener listener;
     public readonly IPEndPoint EndPoint;
+    private readonly string httpPrefix, models, avatarType;
     private ulong lastClientId;
 
     public OverlayServer(IPEndPoint endPoint, string httpPrefix, string models, string avatarType, ChatServer chat)
     {
+        (this.httpPrefix, this.models, this.avatarType) = (httpPrefix, models, avatarType);
         listener = new(endPoint);
         listener.Start();
         EndPoint = (IPEndPoint)listener.LocalEndpoint;
-        Debug.Log("overlay: on " + EndPoint + ", models at " + httpPrefix);
         Task.Run(async () =>
         {
             while (true)
             {
                 NetworkClient client = new(await listener.AcceptTcpClientAsync());
                 clients[client] = true;
-                _ = Task.Run(() => client.Receive((kind, payload) =>
-                {
-                    BinaryReader reader = new(new MemoryStream(payload));
-                    if (kind == NetworkClient.Connect)
-                    {
-                        Debug.Log("overlay: connection data " + Encoding.ASCII.GetString(payload));
-                        client.Send(NetworkClient.Connect, BitConverter.GetBytes(++lastClientId));
-                        client.Send(NetworkClient.Unnamed, Payload(writer => writer.Write("Welcome to the Stream Overlay server")));
-                        client.Send(NetworkClient.Spawn, Payload(writer =>
-                        {
-                            writer.Write(1);
-                            writer.Write("avatarType");
-                            writer.Write(avatarType);
-                        }));
-                    }
-                    else if (kind == NetworkClient.Named && reader.ReadString() == "requestAvatar")
-                    {
-                        string type = Encoding.ASCII.GetString(reader.ReadBytes(reader.Read7BitEncodedInt()));
-                        string zip = Path.Combine(models, Path.GetFileName(type) + ".zip");
-                        Debug.Log("overlay: requestAvatar " + type);
-                        if (File.Exists(zip))
-                        {
-                            using ZipArchive archive = ZipFile.OpenRead(zip);
-                            SendNamed("avatarResponse", type + (archive.Entries.Any(e => e.Name.EndsWith(".vrm")) ? "?VRM?" : "?OBJ?") + httpPrefix + type + ".zip");
-                        }
-                    }
-                    else if (kind == NetworkClient.Raw)
-                    {
-                        reader.ReadInt32();
-                        Debug.Log("overlay: join room " + reader.ReadString());
-                    }
-                    else if (kind == NetworkClient.Lost)
-                    {
-                        clients.TryRemove(client, out _);
-                    }
-                }));
+                _ = Task.Run(() => client.Receive((kind, payload) => OnFrame(client, kind, payload)));
             }
         });
         http.Prefixes.Add(httpPrefix);
@@ -179,6 +141,43 @@ public class OverlayServer
         if (chat != null)
         {
             chat.Posted += (channel, sender, text) => OnChat(chat, channel, sender, text);
+        }
+    }
+
+    private void OnFrame(NetworkClient client, byte kind, byte[] payload)
+    {
+        BinaryReader reader = new(new MemoryStream(payload));
+        if (kind == NetworkClient.Connect)
+        {
+            Debug.Log("overlay: connection data " + Encoding.ASCII.GetString(payload));
+            client.Send(NetworkClient.Connect, BitConverter.GetBytes(++lastClientId));
+            client.Send(NetworkClient.Unnamed, Payload(writer => writer.Write("Welcome to the Stream Overlay server")));
+            client.Send(NetworkClient.Spawn, Payload(writer =>
+            {
+                writer.Write(1);
+                writer.Write("avatarType");
+                writer.Write(avatarType);
+            }));
+        }
+        else if (kind == NetworkClient.Named && reader.ReadString() == "requestAvatar")
+        {
+            string type = Encoding.ASCII.GetString(reader.ReadBytes(reader.Read7BitEncodedInt()));
+            string zip = Path.Combine(models, Path.GetFileName(type) + ".zip");
+            Debug.Log("overlay: requestAvatar " + type);
+            if (File.Exists(zip))
+            {
+                using ZipArchive archive = ZipFile.OpenRead(zip);
+                SendNamed("avatarResponse", type + (archive.Entries.Any(e => e.Name.EndsWith(".vrm")) ? "?VRM?" : "?OBJ?") + httpPrefix + type + ".zip");
+            }
+        }
+        else if (kind == NetworkClient.Raw)
+        {
+            reader.ReadInt32();
+            Debug.Log("overlay: join room " + reader.ReadString());
+        }
+        else if (kind == NetworkClient.Lost)
+        {
+            clients.TryRemove(client, out _);
         }
     }
 
@@ -203,7 +202,6 @@ public class OverlayServer
         }
     }
 
-    // To every viewer, its text as a byte array.
     public void SendNamed(string name, string text)
     {
         byte[] payload = Payload(writer =>
