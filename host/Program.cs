@@ -1,7 +1,6 @@
 // The start: plays Unity's part for the program's one scene. It builds the objects, components and serialized fields
 // that the scene would hold, runs frames in real time and takes typed commands as a user's clicks.
 // Settings: chat=<address:port> relay=<address:port> data=<folder>.
-using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Reflection;
 using MLAPI;
@@ -13,25 +12,18 @@ using UnityEngine.UI;
 Dictionary<string, string> settings = args.Select(arg => arg.Split('=', 2)).ToDictionary(pair => pair[0], pair => pair[1]);
 Scene scene = new(settings.GetValueOrDefault("chat", "127.0.0.1:6667"), settings.GetValueOrDefault("relay", "127.0.0.1:7777"),
     settings.GetValueOrDefault("data", "data"));
-BlockingCollection<string> commands = new();
-_ = Task.Run(() =>
-{
-    for (string line; (line = Console.ReadLine()) != null;)
-    {
-        commands.Add(line);
-    }
-    commands.Add("quit");
-});
+Task<string> command = Task.Run(Console.ReadLine);
 Stopwatch clock = Stopwatch.StartNew();
 for (double last = 0, now; ; last = now)
 {
-    for (string command; commands.TryTake(out command);)
+    if (command.IsCompleted)
     {
-        if (command == "quit")
+        if (command.Result is null or "quit")
         {
             return;
         }
-        scene.Command(command);
+        scene.Command(command.Result);
+        command = Task.Run(Console.ReadLine);
     }
     Thread.Sleep(15);
     now = clock.Elapsed.TotalSeconds;
@@ -53,8 +45,9 @@ public class Scene
         RelayTransport.RelayAddress = relay.Split(':')[0];
         RelayTransport.RelayPort = int.Parse(relay.Split(':')[1]);
 
-        GameObject prefabs = Child("Prefabs", null), toastPrefab = Child("Toast", prefabs, typeof(Toast));
+        GameObject prefabs = Child("Prefabs", null);
         prefabs.SetActive(false);
+        GameObject toastPrefab = Child("Toast", prefabs, typeof(Toast));
         Child("Icon", toastPrefab, typeof(Image), typeof(LayoutElement)).GetComponent<LayoutElement>().preferredHeight = 48;
         Child("Text", Child("Body", toastPrefab), typeof(Text), typeof(LayoutElement));
         GameObject nameContainerPrefab = Child("NameContainer", prefabs), avatarDummyPrefab = Child("AvatarDummy", prefabs);

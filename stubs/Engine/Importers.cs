@@ -5,10 +5,10 @@ using UnityEngine;
 
 public static class ObjImporter
 {
-    public static GameObject Load(string path) => File.ReadLines(path).Any(line => line.StartsWith("v ")) ? new GameObject(Path.GetFileNameWithoutExtension(path)) : null;
+  public static GameObject Load(string path) => File.ReadLines(path).Any(line => line.StartsWith("v ")) ? new GameObject(Path.GetFileNameWithoutExtension(path)) : null;
 }
 
 public static class VrmImporter
 {
-    public static GameObject Load(string path) => File.ReadAllBytes(path).Take(4).SequenceEqual(Encoding.ASCII.GetBytes("glTF")) ? new GameObject(Path.GetFileNameWithoutExtension(path)) : null;
+  public static GameObject Load(string path) => File.ReadAllBytes(path).Take(4).SequenceEqual(Encoding.ASCII.GetBytes("glTF")) ? new GameObject(Path.GetFileNameWithoutExtension(path)) : null;
 }
