@@ -51,7 +51,10 @@ public class JobTests : IDisposable
     Assert.Matches(pattern, Shown());
   }
 
-  private static string Shown() => Engine.Render() + string.Join("\n", Debug.lines);
+  private static string Shown()
+  {
+    lock (Debug.lines) return Engine.Render() + string.Join("\n", Debug.lines);
+  }
 
   private string ConnectToChat()
   {
@@ -152,15 +155,17 @@ public class JobTests : IDisposable
   }
 
   [Fact]
-  public void WithoutAnAddressFromChatTheRelayIsUsedAndUndecodableDataStartsNothing()
+  public void WithoutAnAddressTheRelayIsUsedUndecodableDataStartsNothingALocalModelShows()
   {
-    Start(streamer: false);
+    Write("/AvatarModels/girl/girl.vrm", "glTF");
+    Start("girl", false);
     chat.Post("#streamer", "alice", ConnectToChat());
     See("Successfully verified code");
     chat.Post("#streamer", "streamer", "&bad! data");
     See("Decrypt: System.FormatException");
     See("Starting connection to Stream Overlay server over relay.");
     See("overlay: join room Streamer");
+    See("Player\n  girl");
     Assert.DoesNotContain("Starting direct connection", Engine.Render());
   }
 
