@@ -362,6 +362,7 @@ public class StreamOverlayCompanionController : MonoBehaviour
         try
         {
             NetworkManager.Singleton.StartClient();
+            CustomMessagingManager.OnUnnamedMessage -= OnUnnamedMessage;
             CustomMessagingManager.OnUnnamedMessage += OnUnnamedMessage;
             CustomMessagingManager.RegisterNamedMessageHandler("avatarResponse", OnAvatarResponse);
         } catch (Exception e)
@@ -401,7 +402,7 @@ public class StreamOverlayCompanionController : MonoBehaviour
 
     private string GetStringFromStream(System.IO.Stream stream)
     {
-        PooledNetworkReader reader = NetworkReaderPool.GetReader(stream); 
+        using PooledNetworkReader reader = NetworkReaderPool.GetReader(stream);
         return Encoding.ASCII.GetString(reader.ReadByteArray());
     }
 
@@ -482,6 +483,7 @@ public class StreamOverlayCompanionController : MonoBehaviour
         {
             OnNewAvatarModelSaved(avatarType);
         }
+        avatarTypesViewersWaitingFor.Remove(avatarType);
     }
 
     private void OnNewAvatarModelSaved(string avatarType)

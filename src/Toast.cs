@@ -51,7 +51,7 @@ public class Toast : MonoBehaviour, IPointerDownHandler
         {
             this.sprite = sprite;
         }
-        image.sprite = sprite;
+        image.sprite = this.sprite;
         SetToast(textKey);
     }
 
@@ -116,8 +116,8 @@ public class Toast : MonoBehaviour, IPointerDownHandler
             if (spritePath != null)
             {
                 Debug.Log("Toast unloadSprite: " + spritePath);
+                Resources.UnloadAsset(sprite);
             }
-            Resources.UnloadAsset(sprite);
             sprite = null;
         }
     }

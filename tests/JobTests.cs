@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 
-// The jobs through the host's scene, with the servers' stand-ins on free loopback ports.
 public class JobTests : IDisposable
 {
   private readonly string data = Directory.CreateTempSubdirectory().FullName;
@@ -183,7 +182,10 @@ public class JobTests : IDisposable
     Assert.True(File.Exists(data + "/AvatarModels/ROBOT/robot.obj"));
     overlay.SendNamed("avatarResponse", "../x?OBJ?http://127.0.0.1:1/x.zip");
     See("avatarType is not a valid file name: ../x");
+    scene.controller.RequestAvatar("NONE", null);
     overlay.SendNamed("avatarResponse", $"NONE?OBJ?http://{FreeAddress()}/NONE.zip");
     See("FetchAvatar: model request error");
+    scene.controller.RequestAvatar("NONE", null);
+    See("requestAvatar NONE(.|\n)*requestAvatar NONE");
   }
 }
