@@ -357,7 +357,7 @@ public class StreamOverlayCompanionController : MonoBehaviour
             Toaster.Toast("Starting direct connection to Stream Overlay server.");
             RelayTransport.Enabled = false;
         }
-        NetworkManager.Singleton.NetworkConfig.ConnectionData = System.Text.Encoding.ASCII.GetBytes(Application.platform.ToString() + ","
+        NetworkManager.Singleton.NetworkConfig.ConnectionData = Encoding.ASCII.GetBytes(Application.platform.ToString() + ","
             + ownViewerName);
         try
         {
@@ -376,7 +376,7 @@ public class StreamOverlayCompanionController : MonoBehaviour
         }
     }
 
-    private void OnUnnamedMessage(ulong senderClientId, System.IO.Stream stream)
+    private void OnUnnamedMessage(ulong senderClientId, Stream stream)
     {
         Debug.Log("OnUnnamedMessage");
         Debug.Log(NetworkReaderPool.GetReader(stream).ReadString().ToString());
@@ -400,13 +400,13 @@ public class StreamOverlayCompanionController : MonoBehaviour
         SendNamedMessage("requestAvatar", NetworkManager.Singleton.ServerClientId, avatarType);
     }
 
-    private string GetStringFromStream(System.IO.Stream stream)
+    private string GetStringFromStream(Stream stream)
     {
         using PooledNetworkReader reader = NetworkReaderPool.GetReader(stream);
         return Encoding.ASCII.GetString(reader.ReadByteArray());
     }
 
-    private void OnAvatarResponse(ulong senderClientId, System.IO.Stream stream)
+    private void OnAvatarResponse(ulong senderClientId, Stream stream)
     {
         string message = GetStringFromStream(stream);
         int separatorIndex = message.IndexOf("?");
