@@ -11,7 +11,7 @@ public class Toast : MonoBehaviour, IPointerDownHandler
     private string freeText;
     private Sprite sprite;
     private string spritePath;
-    private float preferredHeightTarget ;
+    private float preferredHeightTarget;
     public bool grown;
     private float lifeTime;
     public static byte ANIMATION_SPEED = 96;
