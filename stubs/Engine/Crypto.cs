@@ -1,5 +1,5 @@
 // Stand-in for DUCK.Crypto's SimpleAESEncryption: base64 IV and cipher, the key the SHA-256 of the password's
-// UTF-8, AES-CBC with PKCS7, UTF-8 text. Encrypt is its counterpart, for the server stand-in.
+// UTF-8, AES-CBC with PKCS7, UTF-8 text. Encrypt serves the server stand-in.
 using System.Security.Cryptography;
 using System.Text;
 
