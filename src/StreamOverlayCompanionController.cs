@@ -122,11 +122,11 @@ public class StreamOverlayCompanionController : MonoBehaviour
         StartCoroutine(CheckForAvatarModelDataCoroutine(avatarModelName, modelType));
         if ("VRM".Equals(modelType))
         {
-            return vrmOrganizer.GetModel(avatarModelNamePathMap[avatarModelName], OnObjLoadedDelegate);
+            return vrmOrganizer.GetModel(avatarModelNamePathMap[avatarModelName], OnAvatarModelLoaded);
         }
         else
         {
-            return objOrganizer.GetModel(avatarModelNamePathMap[avatarModelName], OnObjLoadedDelegate);
+            return objOrganizer.GetModel(avatarModelNamePathMap[avatarModelName], OnAvatarModelLoaded);
         }
     }
 
@@ -144,16 +144,16 @@ public class StreamOverlayCompanionController : MonoBehaviour
         yield return -1;
     }
 
-    public void OnObjLoadedDelegate(string objPath, GameObject model)
+    public void OnAvatarModelLoaded(string avatarModelPath, GameObject model)
     {
-        string objName = objPath.Substring(objPath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
-        List<NetworkPlayerController> viewersWaitingFor = avatarModelNamesViewersWaitingFor[objName];
+        string avatarModelName = avatarModelPath.Substring(avatarModelPath.LastIndexOf(Path.DirectorySeparatorChar) + 1);
+        List<NetworkPlayerController> viewersWaitingFor = avatarModelNamesViewersWaitingFor[avatarModelName];
         foreach (NetworkPlayerController viewer in viewersWaitingFor)
         {
-            viewer.SetAvatar(objName);
+            viewer.SetAvatar(avatarModelName);
         }
         viewersWaitingFor.Clear();
-        avatarModelNamesViewersWaitingFor.Remove(objName);
+        avatarModelNamesViewersWaitingFor.Remove(avatarModelName);
     }
 
     private void OnGUI()
